@@ -1,0 +1,3 @@
+namespace ValbeVio.Woodstock;
+
+public sealed record ProgramCollection(String Name, IReadOnlyList<CalculatorProgram> Programs);

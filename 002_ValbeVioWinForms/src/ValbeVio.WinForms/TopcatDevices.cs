@@ -1,0 +1,11 @@
+using ValbeVio.Core;
+using ValbeVio.HP91;
+namespace ValbeVio.WinForms;
+
+internal static class TopcatDevices
+{
+    public static IReadOnlyList<Device> Create(Family family) => new Device[]
+    {
+        new HP91Device(family)
+    };
+}
