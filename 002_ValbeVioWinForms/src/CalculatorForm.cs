@@ -59,7 +59,14 @@ internal sealed class CalculatorForm : Form
         lastSizePercent = settings.SizePercent;
         settings.Changed += OnSettingsChanged;
         timer.Tick += (_, _) => OnTick();
+        if (!NativeMethods.IsMono) FollowDpiChanges();
     }
+
+    /// <summary>The screen's DPI; Mono's WinForms has no <see cref="Control.DeviceDpi"/> and stays at 96.</summary>
+    private int Dpi => NativeMethods.IsMono ? 96 : WindowsDpi();
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private int WindowsDpi() => DeviceDpi;
 
     protected override CreateParams CreateParams
     {
@@ -77,7 +84,7 @@ internal sealed class CalculatorForm : Form
     {
         base.OnHandleCreated(e);
 
-        var frameSize = new CalculatorRenderer(shown.Geometry, settings.SizePercent, DeviceDpi).FrameSize;
+        var frameSize = new CalculatorRenderer(shown.Geometry, settings.SizePercent, Dpi).FrameSize;
         Point origin;
         if (settings.WindowX is { } x && settings.WindowY is { } y &&
             IsOnScreen(new Rectangle(x, y, frameSize.Width, frameSize.Height)))
@@ -126,7 +133,7 @@ internal sealed class CalculatorForm : Form
         var previous = windowBounds;
         var center = new Point(previous.X + previous.Width / 2, previous.Y + previous.Height / 2);
         renderer?.Dispose();
-        renderer = new CalculatorRenderer(shown.Geometry, settings.SizePercent, DeviceDpi);
+        renderer = new CalculatorRenderer(shown.Geometry, settings.SizePercent, Dpi);
         var size = renderer.FrameSize;
         var origin = keepCenter ? OnScreen(new Point(center.X - size.Width / 2, center.Y - size.Height / 2), size)
                                 : previous.Location;
@@ -147,11 +154,19 @@ internal sealed class CalculatorForm : Form
                          Math.Max(area.Top, Math.Min(location.Y, area.Bottom - size.Height)));
     }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
+    /// <summary>On Windows, the frame is drawn anew for a screen of another DPI (Mono has no DPI changes).</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void FollowDpiChanges() => DpiChanged += (_, _) =>
     {
-        base.OnDpiChanged(e);
         CreateRenderer(keepCenter: true);
         Render();
+    };
+
+    /// <summary>Mono sends no WM_MOVE: the window's position comes from its own move.</summary>
+    protected override void OnMove(EventArgs e)
+    {
+        base.OnMove(e);
+        if (NativeMethods.IsMono && IsHandleCreated) windowBounds = NativeMethods.WindowBounds(this);
     }
 
     protected override void WndProc(ref Message m)

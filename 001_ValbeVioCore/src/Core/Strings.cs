@@ -79,8 +79,8 @@ public static class Strings
 
     /// <summary>The ROM file is missing.</summary>
     public static string RomMissing(string file) =>
-        L($"Die ROM-Datei {file}.obj fehlt im Ordner „Resources“.",
-          $"The ROM file {file}.obj is missing in the “Resources” folder.");
+        L($"Die ROM-Datei {file} fehlt im Ordner „Resources“.",
+          $"The ROM file {file} is missing in the “Resources” folder.");
 
     /// <summary>Messages of the program loader.</summary>
     public static string StepExpected(int expected, int found) =>

@@ -1135,9 +1135,9 @@ public sealed class ACT
             B[i] = 0;
             C[i] = 0;
         }
-        Array.Clear(y);
-        Array.Clear(z);
-        Array.Clear(t);
+        Array.Clear(y, 0, y.Length);
+        Array.Clear(z, 0, z.Length);
+        Array.Clear(t, 0, t.Length);
     }
 
     /// <summary>

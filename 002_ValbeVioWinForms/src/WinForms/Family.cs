@@ -1,11 +1,11 @@
-using ValbeVio.HP01;
+// HP01: using ValbeVio.HP01;
 using ValbeVio.HP19C;
-using ValbeVio.HP41;
-using ValbeVio.HP91;
-using ValbeVio.Spice;
+// HP41: using ValbeVio.HP41;
+// Topcat: using ValbeVio.HP91;
+// Spice: using ValbeVio.Spice;
 using ValbeVio.Woodstock;
-using ValbeVio.Pioneer;
-using ValbeVio.Voyager;
+// Pioneer: using ValbeVio.Pioneer;
+// Voyager: using ValbeVio.Voyager;
 
 namespace ValbeVio.WinForms;
 
@@ -26,9 +26,9 @@ internal sealed class Family {
     private static Family Create(FamilyKind kind) {
         Family family = new() { Name = NameOf(kind) };
         switch (kind) {
-        case FamilyKind.Classic:
-            family.Devices = ClassicDevices.Create(family);
-            break;
+        // Classic: case FamilyKind.Classic:
+            // Classic: family.Devices = ClassicDevices.Create(family);
+            // Classic: break;
         case FamilyKind.Woodstock:
         case FamilyKind.WoodstockAll: {
             bool all = kind == FamilyKind.WoodstockAll;
@@ -36,45 +36,45 @@ internal sealed class Family {
             family.save = () => {
                 MicrocodeBank.Shared.SaveContinuousMemory();
                 if (!all) return;
-                HP19Calculator.Shared.SaveContinuousMemory();
-                HP10Calculator.Shared.SaveContinuousMemory();
+                // WoodstockAll: HP19Calculator.Shared.SaveContinuousMemory();
+                // WoodstockAll: HP10Calculator.Shared.SaveContinuousMemory();
             };
             break;
         }
-        case FamilyKind.HP67:
-            family.Devices = [new HP67Device(family)];
-            break;
-        case FamilyKind.HP19C:
-            family.Devices = [new HP19Device(family), new HP10Device(family)];
-            family.save = () => {
-                HP19Calculator.Shared.SaveContinuousMemory();
-                HP10Calculator.Shared.SaveContinuousMemory();
-            };
-            break;
-        case FamilyKind.Topcat:
-            family.Devices = TopcatDevices.Create(family);
-            family.save = HP91Calculator.Shared.SaveState;
-            break;
-        case FamilyKind.Spice:
-            family.Devices = SpiceDevices.Create(family);
-            family.save = SpiceBank.Shared.SaveContinuousMemory;
-            break;
-        case FamilyKind.HP41:
-            family.Devices = HP41Devices.Create(family);
-            family.save = ValbeVio.HP41.CalculatorBank.Shared.SaveContinuousMemory;
-            break;
-        case FamilyKind.Voyager:
-            family.Devices = VoyagerDevices.Create(family);
-            family.save = Voyager.CalculatorBank.Shared.SaveContinuousMemory;
-            break;
-        case FamilyKind.Pioneer:
-            family.Devices = PioneerDevices.Create(family);
-            family.save = Pioneer.CalculatorBank.Shared.SaveContinuousMemory;
-            break;
-        case FamilyKind.HP01:
-            family.Devices = HP01Devices.Create(family);
-            family.save = HP01Watch.Shared.SaveState;
-            break;
+        // HP67: case FamilyKind.HP67:
+            // HP67: family.Devices = [new HP67Device(family)];
+            // HP67: break;
+        // HP19C: case FamilyKind.HP19C:
+            // HP19C: family.Devices = [new HP19Device(family), new HP10Device(family)];
+            // HP19C: family.save = () => {
+                // HP19C: HP19Calculator.Shared.SaveContinuousMemory();
+                // HP19C: HP10Calculator.Shared.SaveContinuousMemory();
+            // HP19C: };
+            // HP19C: break;
+        // Topcat: case FamilyKind.Topcat:
+            // Topcat: family.Devices = TopcatDevices.Create(family);
+            // Topcat: family.save = HP91Calculator.Shared.SaveState;
+            // Topcat: break;
+        // Spice: case FamilyKind.Spice:
+            // Spice: family.Devices = SpiceDevices.Create(family);
+            // Spice: family.save = SpiceBank.Shared.SaveContinuousMemory;
+            // Spice: break;
+        // HP41: case FamilyKind.HP41:
+            // HP41: family.Devices = HP41Devices.Create(family);
+            // HP41: family.save = ValbeVio.HP41.CalculatorBank.Shared.SaveContinuousMemory;
+            // HP41: break;
+        // Voyager: case FamilyKind.Voyager:
+            // Voyager: family.Devices = VoyagerDevices.Create(family);
+            // Voyager: family.save = Voyager.CalculatorBank.Shared.SaveContinuousMemory;
+            // Voyager: break;
+        // Pioneer: case FamilyKind.Pioneer:
+            // Pioneer: family.Devices = PioneerDevices.Create(family);
+            // Pioneer: family.save = Pioneer.CalculatorBank.Shared.SaveContinuousMemory;
+            // Pioneer: break;
+        // HP01: case FamilyKind.HP01:
+            // HP01: family.Devices = HP01Devices.Create(family);
+            // HP01: family.save = HP01Watch.Shared.SaveState;
+            // HP01: break;
         }
         return family;
     }

@@ -4,9 +4,9 @@ namespace ValbeVio.HP19C;
 public static class ResourceFile
 {
     public static string Folder => Path.Combine(ResourceRoot.Folder, "HP19C");
-    public static string? PathOf(string name, string ext)
+    public static string? PathOf(string name, string extension)
     {
-        string path = Path.Combine(Folder, $"{name}.{ext}");
+        string path = Path.Combine(Folder, $"{name}.{extension}");
         return File.Exists(path) ? path : null;
     }
 }

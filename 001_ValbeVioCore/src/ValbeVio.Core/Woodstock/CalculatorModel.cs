@@ -86,18 +86,18 @@ public sealed class CalculatorModel
     };
 
     public static readonly ProgramMemory Hp25ProgramMemory = new ProgramMemory(
-        Prefix: "HP25Applications", SingleFileName: "HP25Programs", Title: "HP25",
-        Name: "HP25", CodeTable: ProgramCodeTable.Hp25, Steps: 49, PaddingNOPs: 9,
-        TrailingNOPsMakeBlankLines: false,
+        Library: "HP25Applications", UserFile: "HP25Programs", Folder: "HP25",
+        Header: "HP25", Codes: ProgramCodeTable.Hp25, Steps: 49, FirstRegister: 9,
+        Descending: false,
         LoadKeysPRGM: new[] { 14, 32 },
         LoadKeysRUN: new[] { 14, 32 }
     );
 
     /// The HP-29C's program memory: 98 steps.
     public static readonly ProgramMemory Hp29ProgramMemory = new ProgramMemory(
-        Prefix: "HP29C", SingleFileName: "HP29Programs", Title: "HP29",
-        Name: "HP29", CodeTable: ProgramCodeTable.Hp29, Steps: 98, PaddingNOPs: 45,
-        TrailingNOPsMakeBlankLines: true,
+        Library: "HP29C", UserFile: "HP29Programs", Folder: "HP29",
+        Header: "HP29", Codes: ProgramCodeTable.Hp29, Steps: 98, FirstRegister: 45,
+        Descending: true,
         LoadKeysPRGM: new[] { 14, 32 },
         LoadKeysRUN: new[] { 15, 12 }
     );

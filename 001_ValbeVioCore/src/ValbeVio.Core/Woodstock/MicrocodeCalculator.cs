@@ -76,7 +76,7 @@ public sealed class MicrocodeCalculator
         if (bytes.Length != model.RamRegisters * 7)
             return null;
         return Enumerable.Range(0, model.RamRegisters)
-            .Select(i => bytes[(i * 7)..(i * 7 + 7)])
+            .Select(i => bytes.Skip(i * 7).Take(7).ToArray())
             .ToArray();
     }
 

@@ -48,7 +48,7 @@ public static class Photo
     /// <summary>LED layout for the given display style.</summary>
     public static LEDLayout Led(DisplayStyle style) => style switch
     {
-        DisplayStyle.LedNumeric => new(new(41, 42), new(9.5f, 12.5f), 7.8f, 0.12f,
+        DisplayStyle.Original => new(new(41, 42), new(9.5f, 12.5f), 7.8f, 0.12f,
             SquareCorners: true, TriangularPoint: true),
         _ => new(new(34, 37), new(16, 22), 2f, 0.15f),
     };

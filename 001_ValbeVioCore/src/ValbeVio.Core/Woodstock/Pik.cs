@@ -1,5 +1,3 @@
-using ValbeVio.ACT;
-
 namespace ValbeVio.Woodstock;
 
 /// <summary>
@@ -44,7 +42,7 @@ public sealed class Pik
     /// 10 tests CR, 11 reads a key, 12–15 print nibbles, and 14 in the
     /// special group prints a six-bit string.
     /// </summary>
-    internal void Instruction(ACT.ACT act, int opcode)
+    internal void Instruction(ACT act, int opcode)
     {
         int op = opcode >> 6;
         if (((opcode >> 2) & 0xF) == 0xC)
@@ -77,10 +75,10 @@ public sealed class Pik
         PrintNibbles(act.C, (byte)(op & 3));
     }
 
-    private static void SetS3(ACT.ACT act, bool on) =>
+    private static void SetS3(ACT act, bool on) =>
         act.S = on ? (ushort)(act.S | 0x0008) : (ushort)(act.S & ~0x0008);
 
-    internal void ReadKey(ACT.ACT act, byte keyBuf)
+    internal void ReadKey(ACT act, byte keyBuf)
     {
         Array.Clear(act.C, 0, 14);
         act.C[2] = (byte)(keyBuf >> 4);

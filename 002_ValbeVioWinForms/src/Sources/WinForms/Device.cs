@@ -20,12 +20,12 @@ internal static class WoodstockDevices
 	{
 		MicrocodeCalculator.Beep = () => System.Media.SystemSounds.Beep.Play();
 		List<Device> devices = [.. CalculatorModel.All.Select(m => new WoodstockDevice(family, m))];
-		if (all)
-		{
-			devices.Add(item: new HP19Device(family));
-			devices.Add(item: new HP67Device(family));
-			devices.Add(item: new HP10Device(family));
-		}
+		// WoodstockAll: if (all)
+		// WoodstockAll: {
+			// WoodstockAll: devices.Add(item: new HP19Device(family));
+			// WoodstockAll: devices.Add(item: new HP67Device(family));
+			// WoodstockAll: devices.Add(item: new HP10Device(family));
+		// WoodstockAll: }
 		return devices;
 	}
 }
@@ -93,7 +93,7 @@ internal sealed class WoodstockDevice : Device
 		return true;
 	}
 
-	public override IReadOnlyList<(int Key, RectangleF Rect)> Keys => KeyRects;
+	public override IReadOnlyList<(int Code, RectangleF Rect)> Keys => KeyRects;
 
 	public override void KeyDown(int code) => calc.KeyDown(code);
 	public override void KeyUp() => calc.KeyUp();
@@ -258,7 +258,7 @@ internal sealed class WoodstockDevice : Device
 	{
 		string folder = UserPrograms.FolderFor(memory);
 		_ = System.IO.Directory.CreateDirectory(folder);
-		_ = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"\"{folder}\"") { UseShellExecute = true });
+		_ = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(NativeMethods.FolderOpener, $"\"{folder}\"") { UseShellExecute = true });
 	}
 
 	public static void ShowFolder()
@@ -266,7 +266,7 @@ internal sealed class WoodstockDevice : Device
 		_ = System.IO.Directory.CreateDirectory(AppSettings.Folder);
 		foreach (ProgramMemory memory in new[] { CalculatorModel.Hp25ProgramMemory, CalculatorModel.Hp29ProgramMemory })
 			_ = UserPrograms.FolderFor(memory);
-		_ = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"\"{AppSettings.Folder}\"") { UseShellExecute = true });
+		_ = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(NativeMethods.FolderOpener, $"\"{AppSettings.Folder}\"") { UseShellExecute = true });
 	}
 
 	// Where each keyboard key is on the photo.

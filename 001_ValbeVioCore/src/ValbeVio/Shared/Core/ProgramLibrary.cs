@@ -259,9 +259,9 @@ public static class ResourceFile
                 .OrderBy(p => Path.GetFileName(p), StringComparer.Ordinal).ToList()
             : Array.Empty<string>();
 
-    public static string? PathOf(string name, string ext)
+    public static string? PathOf(string name, string extension)
     {
-        string path = Path.Combine(Folder, name + "." + ext);
+        string path = Path.Combine(Folder, name + "." + extension);
         return File.Exists(path) ? path : null;
     }
 }
