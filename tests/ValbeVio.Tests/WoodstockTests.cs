@@ -15,7 +15,7 @@ public class WoodstockTests
         var calc = Calculator(device);
         calc.SetPower(true);
         calc.SetModeSwitch(CalculatorModel.With(id).ModeSwitchStartsRight);
-        RunFor(calc, 0.05);
+        Drive.RunFor(device, 0.05);
         return device;
     }
 
@@ -23,38 +23,9 @@ public class WoodstockTests
 
     private static string Display(Device device) => new(Calculator(device).DisplayCells.Select(c => c.Char).ToArray());
 
-    private static void RunFor(MicrocodeCalculator calc, double seconds)
-    {
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        while (clock.Elapsed.TotalSeconds < seconds)
-        {
-            calc.Tick();
-            Thread.Sleep(5);
-        }
-    }
+    private static void Tap(Device device, int code, string shows) => Drive.Tap(device, code, () => Display(device), shows);
 
-    /// <summary>Runs the calculator in real time until its display reads <paramref name="expected"/>.</summary>
-    private static void RunUntil(Device device, string expected)
-    {
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        while (Display(device) != expected && clock.Elapsed.TotalSeconds < 5)
-        {
-            device.Tick();
-            Thread.Sleep(5);
-        }
-        Assert.Equal(expected, Display(device));
-    }
-
-    /// <summary>Presses and releases a key, and gives the ROM time to wait for the next one.</summary>
-    private static void Tap(Device device, int code, string shows)
-    {
-        device.KeyDown(code);
-        RunUntil(device, shows);
-        device.KeyUp();
-        RunFor(Calculator(device), 0.05);
-    }
-
-    private static PointF Center(RectangleF r) => new(r.X + r.Width / 2, r.Y + r.Height / 2);
+    private static void RunUntil(Device device, string shows) => Drive.RunUntil(device, () => Display(device), shows);
 
     private static readonly byte[] Area = [0xB2, 0xE4, 0xF2];
 
@@ -83,9 +54,9 @@ public class WoodstockTests
         {
             Calculator(device).LoadProgram(new CalculatorProgram(1, "Area", Area, null));
             Tap(device, 7, "100000000062");
-            device.Click(Center(Photo.PowerSwitchArea));
+            device.Click(Drive.Center(Photo.PowerSwitchArea));
             Assert.Equal("            ", Display(device));
-            device.Click(Center(Photo.PowerSwitchArea));
+            device.Click(Drive.Center(Photo.PowerSwitchArea));
             RunUntil(device, "000000000000");
         }
         Assert.Equal(Area, Calculator(hp25c).ReadProgram());
@@ -100,15 +71,15 @@ public class WoodstockTests
     {
         var hp25 = Device("hp25");
         hp25.Animate(1);
-        hp25.Click(Center(Photo.ModeSwitchArea));
+        hp25.Click(Drive.Center(Photo.ModeSwitchArea));
         Assert.True(hp25.Animate(0.01));
         Tap(hp25, 7, "000000000062");
-        hp25.Click(Center(Photo.ModeSwitchArea));
+        hp25.Click(Drive.Center(Photo.ModeSwitchArea));
         Tap(hp25, 8, "100000000061");
 
         var hp27 = Device("hp27");
         hp27.Animate(1);
-        hp27.Click(Center(Photo.ModeSwitchArea));
+        hp27.Click(Drive.Center(Photo.ModeSwitchArea));
         Assert.False(hp27.Animate(0.01));
         Tap(hp27, 7, "000000000062");
     }
@@ -141,32 +112,6 @@ public class WoodstockTests
         Tap(lp, 7, "100000000062");
     }
 
-    /// <summary>Clicks the context menu entry at the end of <paramref name="path"/>.</summary>
-    private static void Choose(Device device, params string[] path)
-    {
-        using var menu = new ContextMenuStrip();
-        device.AddMenuItems(menu.Items, null!);
-        var items = menu.Items;
-        ToolStripMenuItem? item = null;
-        foreach (var text in path)
-        {
-            item = items.OfType<ToolStripMenuItem>().Single(i => i.Text == text);
-            items = item.DropDownItems;
-        }
-        item!.PerformClick();
-    }
-
-    /// <summary>Answers the next dialog: types <paramref name="name"/> into the name dialog, or confirms a message.</summary>
-    private static Task Answer(string? name = null) => Task.Run(() =>
-    {
-        var dialog = RunningApp.WaitFor(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal));
-        dialog.Invoke(() =>
-        {
-            if (name is not null) ((TextBox)RunningApp.Field(dialog, "name")).Text = name;
-            dialog.DialogResult = DialogResult.OK;
-        });
-    });
-
     [Fact]
     public void ProgramsLoadFromTheLibrariesAndSaveLoadAndDelete()
     {
@@ -174,37 +119,30 @@ public class WoodstockTests
         var calc = Calculator(hp29c);
         var file = Path.Combine(AppSettings.Folder, "HP29", "HP29Programs.txt");
 
-        Choose(hp29c, "Load application", "1  Circle area");
+        Drive.Choose(hp29c, Strings.LoadApplication, "1  Circle area");
         Assert.Equal([0x32, 0x3A, 0x1D], calc.ReadProgram());
-
-        var answered = Answer("Area");
-        Choose(hp29c, "Save program", "New …");
-        answered.Wait();
+        Drive.Save(hp29c, Strings.New, "Area");
         Assert.Contains("NAME Area", File.ReadAllText(file));
 
-        Choose(hp29c, "Load application", "2  Hypotenuse");
-        answered = Answer("Hypotenuse");
-        Choose(hp29c, "Save program", "1  Area");
-        answered.Wait();
+        Drive.Choose(hp29c, Strings.LoadApplication, "2  Hypotenuse");
+        Drive.Save(hp29c, "1  Area", "Hypotenuse");
         calc.LoadProgram(new CalculatorProgram(0, "", [], null));
-        Choose(hp29c, "Load program", "1  Hypotenuse");
+        Drive.Choose(hp29c, Strings.LoadProgram, "1  Hypotenuse");
         Assert.Equal([0x32, 0x4A, 0x32, 0x1C, 0x22], calc.ReadProgram());
 
         calc.LoadProgram(new CalculatorProgram(0, "", [], null));
-        answered = Answer();
-        Choose(hp29c, "Save program", "1  Hypotenuse");
-        answered.Wait();
+        Drive.Save(hp29c, "1  Hypotenuse");
         Assert.DoesNotContain("PROGRAM", File.ReadAllText(file));
-        Assert.Equal(["Load application", "Load program", "Save program", Strings.ShowFolder],
-            MenuTexts(hp29c));
-        Assert.Empty(MenuTexts(Device("hp27")));
+        Assert.Empty(Drive.MenuItems(Device("hp27")));
     }
 
-    private static string[] MenuTexts(Device device)
+    [Fact]
+    public void ShowFolderMakesTheProgramFolders()
     {
-        using var menu = new ContextMenuStrip();
-        device.AddMenuItems(menu.Items, null!);
-        return menu.Items.OfType<ToolStripMenuItem>().Select(i => i.Text).ToArray();
+        Directory.Delete(AppSettings.Folder, recursive: true);
+        Drive.Choose(Device("hp25"), Strings.ShowFolder);
+        Assert.True(File.Exists(Path.Combine(AppSettings.Folder, "HP25", "HP25ApplicationsMath.txt")));
+        Assert.True(File.Exists(Path.Combine(AppSettings.Folder, "HP29", "HP29CMath.txt")));
     }
 
     [Fact]
@@ -223,7 +161,7 @@ public class WoodstockTests
             return ((IReadOnlyCollection<int>)RunningApp.Call(form, "LabelKeys")!).ToArray();
         });
         var key = Point.Round(app.On(form =>
-            ((CalculatorRenderer)RunningApp.Field(form, "renderer")).ToPixels(Center(Photo.KeyRect(3, 1)))));
+            ((CalculatorRenderer)RunningApp.Field(form, "renderer")).ToPixels(Drive.Center(Photo.KeyRect(3, 1)))));
 
         Assert.Empty(LabelKeysAfter("OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, 0, 0, 0)));
         Assert.Equal([7], LabelKeysAfter("OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, key.X, key.Y, 0)));
