@@ -184,6 +184,6 @@ internal sealed class SpiceDevice : Device
     {
         foreach (var memory in new[] { ProgramMemory.Hp33, ProgramMemory.Hp34, ProgramMemory.Hp38c })
             UserPrograms.FolderFor(memory);
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", "\"" + AppSettings.Folder + "\"") { UseShellExecute = true });
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(NativeMethods.FolderOpener, "\"" + AppSettings.Folder + "\"") { UseShellExecute = true });
     }
 }

@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using ValbeVio.Spice;
 using ValbeVio.Woodstock;
+using LEDLayout = ValbeVio.Spice.LEDLayout;
 
 namespace ValbeVio.WinForms;
 
@@ -76,20 +77,20 @@ internal static class SpiceLedPainter
         float middle = (top + bottom) / 2;
         var segments = new (Segment Segment, PointF[] Polygon)[]
         {
-            (Segment.Top,    rect(left + stroke + gap, top, right - stroke - gap, top + stroke)),
-            (Segment.Middle, rect(left + stroke + gap, middle - stroke / 2, right - stroke - gap, middle + stroke / 2)),
-            (Segment.Bottom, rect(left + stroke + gap, bottom - stroke, right - stroke - gap, bottom)),
-            (Segment.TopLeft, rect(left, top, left + stroke, middle - gap / 2)),
-            (Segment.BottomLeft, rect(left, middle + gap / 2, left + stroke, bottom)),
-            (Segment.TopRight, rect(right - stroke, top, right, middle - gap / 2)),
-            (Segment.BottomRight, rect(right - stroke, middle + gap / 2, right, bottom))
+            (Segment.A,    rect(left + stroke + gap, top, right - stroke - gap, top + stroke)),
+            (Segment.G, rect(left + stroke + gap, middle - stroke / 2, right - stroke - gap, middle + stroke / 2)),
+            (Segment.D, rect(left + stroke + gap, bottom - stroke, right - stroke - gap, bottom)),
+            (Segment.F, rect(left, top, left + stroke, middle - gap / 2)),
+            (Segment.E, rect(left, middle + gap / 2, left + stroke, bottom)),
+            (Segment.B, rect(right - stroke, top, right, middle - gap / 2)),
+            (Segment.C, rect(right - stroke, middle + gap / 2, right, bottom))
         };
 
         using var on = new SolidBrush(Palette.LedOn);
         using var off = new SolidBrush(LedOff);
         foreach (var (segment, polygon) in segments)
         {
-            if (isSign && segment != Segment.Middle) continue;
+            if (isSign && segment != Segment.G) continue;
             bool isLit = lit.HasFlag(segment);
             if (litOnly && !isLit) continue;
             g.FillPolygon(isLit ? on : off, polygon);

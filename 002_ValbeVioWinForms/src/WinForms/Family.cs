@@ -2,7 +2,7 @@
 using ValbeVio.HP19C;
 // HP41: using ValbeVio.HP41;
 // Topcat: using ValbeVio.HP91;
-// Spice: using ValbeVio.Spice;
+using ValbeVio.Spice;
 using ValbeVio.Woodstock;
 // Pioneer: using ValbeVio.Pioneer;
 // Voyager: using ValbeVio.Voyager;
@@ -55,10 +55,10 @@ internal sealed class Family {
             // Topcat: family.Devices = TopcatDevices.Create(family);
             // Topcat: family.save = HP91Calculator.Shared.SaveState;
             // Topcat: break;
-        // Spice: case FamilyKind.Spice:
-            // Spice: family.Devices = SpiceDevices.Create(family);
-            // Spice: family.save = SpiceBank.Shared.SaveContinuousMemory;
-            // Spice: break;
+        case FamilyKind.Spice:
+            family.Devices = SpiceDevices.Create(family);
+            family.save = SpiceBank.Shared.SaveContinuousMemory;
+            break;
         // HP41: case FamilyKind.HP41:
             // HP41: family.Devices = HP41Devices.Create(family);
             // HP41: family.save = ValbeVio.HP41.CalculatorBank.Shared.SaveContinuousMemory;

@@ -70,7 +70,7 @@ public sealed class SpiceCalculator
         try { bytes = Convert.FromBase64String(text); }
         catch (FormatException) { return null; }
         if (bytes.Length != Model.RamRegisters * 7) return null;
-        return Enumerable.Range(0, Model.RamRegisters).Select(r => bytes[(r * 7)..(r * 7 + 7)]).ToArray();
+        return Enumerable.Range(0, Model.RamRegisters).Select(r => bytes.Skip(r * 7).Take(7).ToArray()).ToArray();
     }
 
     /// <summary>

@@ -22,7 +22,7 @@ public static class Photo
     private const float KeyHeight = 30f;
 
     /// <summary>The LED row layout for a display style, in points.</summary>
-    public static LEDLayout Led(DisplayStyle style) => style == DisplayStyle.Narrow
+    public static LEDLayout Led(DisplayStyle style) => style == DisplayStyle.Original
         ? new(new PointF(30.7f, 98.7f), new SizeF(12f, 19f), 0.08f, 0.64f, 15.3f, 19.5f, 0.62f, 0.16f)
         : new(new PointF(28.5f, 95f), new SizeF(18f, 24f), 0.06f, 0.72f, 15.3f, 19.5f, 0.62f, 0.15f);
 
