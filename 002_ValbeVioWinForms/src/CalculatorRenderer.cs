@@ -47,7 +47,7 @@ internal sealed class CalculatorRenderer : IDisposable
     {
         var photo = ToPhoto(pixels);
         if (!new RectangleF(PointF.Empty, geometry.PhotoSize).Contains(photo)) return false;
-        var image = ImageOf(device.ImagePath, geometry.PhotoSize);
+        var image = PhotoOf(device);
         var x = Math.Min((int)(photo.X * Scale), image.Width - 1);
         var y = Math.Min((int)(photo.Y * Scale), image.Height - 1);
         return image.GetPixel(x, y).A > 0;
@@ -71,6 +71,9 @@ internal sealed class CalculatorRenderer : IDisposable
         images[(path ?? "", pixels)] = image;
         return image;
     }
+
+    /// <summary>The device's photo at this size, for redrawing parts of it over what lies behind them.</summary>
+    public Bitmap PhotoOf(Device device) => ImageOf(device.ImagePath, geometry.PhotoSize);
 
     /// <summary>Draws <paramref name="image"/> unscaled at (<paramref name="x"/>, <paramref name="y"/>), faded by <paramref name="opacity"/>.</summary>
     public static void DrawImage(Graphics g, Image image, float x, float y, float opacity)
@@ -102,14 +105,14 @@ internal sealed class CalculatorRenderer : IDisposable
     private void DrawPhoto(Graphics g, Device device, float opacity)
     {
         var origin = ToPixels(PointF.Empty);
-        DrawImage(g, ImageOf(device.ImagePath, geometry.PhotoSize), origin.X, origin.Y, opacity);
+        DrawImage(g, PhotoOf(device), origin.X, origin.Y, opacity);
         device.DrawPhotoParts(g, this, opacity);
     }
 
     /// <summary>A pressed key is the photo inside the key's outline, moved down by the key travel.</summary>
     private void DrawPressedKeys(Graphics g, Device device, IReadOnlyCollection<int> pressed)
     {
-        var photo = ImageOf(device.ImagePath, geometry.PhotoSize);
+        var photo = PhotoOf(device);
         var origin = ToPixels(PointF.Empty);
         foreach (var (code, rect) in device.Keys)
         {

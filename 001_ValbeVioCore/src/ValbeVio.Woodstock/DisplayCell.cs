@@ -3,7 +3,7 @@ namespace ValbeVio.Woodstock;
 /// <summary>
 /// Represents a display cell.
 /// </summary>
-public readonly record struct DisplayCell(char Char, bool Point,
+public readonly record struct DisplayCell(char Char, bool Point = false,
   Segment? CustomSegments = null)
 {
     /// <summary>

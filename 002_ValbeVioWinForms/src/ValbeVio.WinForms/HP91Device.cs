@@ -1,8 +1,9 @@
 using System.Linq;
-using ValbeVio.Core;
 using System.IO;
 using ValbeVio.HP91;
 using ValbeVio.Woodstock;
+using Keyboard = ValbeVio.HP91.Keyboard;
+using Photo = ValbeVio.HP91.Photo;
 namespace ValbeVio.WinForms;
 
 internal sealed class HP91Device : Device
@@ -63,8 +64,8 @@ internal sealed class HP91Device : Device
     public override bool Click(PointF p)
     {
         if (Photo.PowerSwitchArea.Contains(p)) { calc.SetPower(p.X < 212 ? PowerSwitch.Off : PowerSwitch.On); return true; }
-        if (Photo.PrinterSwitchArea.Contains(p)) { calc.SetPrinterMode(p.X < 397 ? PrinterMode.Off : p.X < 425 ? PrinterMode.Print : PrinterMode.Auto); return true; }
-        if (Photo.AngleSwitchArea.Contains(p)) { calc.SetAngleMode(p.X < 394 ? AngleMode.Degrees : p.X < 422 ? AngleMode.Radians : AngleMode.Grads); return true; }
+        if (Photo.PrinterSwitchArea.Contains(p)) { calc.SetPrinterMode(p.X < 397 ? PrinterMode.Man : p.X < 425 ? PrinterMode.All : PrinterMode.Norm); return true; }
+        if (Photo.AngleSwitchArea.Contains(p)) { calc.SetAngleMode(p.X < 394 ? AngleMode.Deg : p.X < 422 ? AngleMode.Grd : AngleMode.Rad); return true; }
         return false;
     }
 
@@ -104,7 +105,7 @@ internal sealed class HP91Device : Device
     }
 
     static readonly IReadOnlyList<(int Code, RectangleF Rect)> KeyRects =
-        Keyboard.Keys.Select(k => (k.Code, k.Rect))
+        Keyboard.Keys.Select(k => ((int)k.Code, k.Rect))
             .Append((PaperButtonCode, Photo.PaperButton)).ToList();
 
     public override void AddMenuItems(ToolStripItemCollection menu, IWin32Window owner)
@@ -118,7 +119,7 @@ internal sealed class HP91Device : Device
     {
         var path = System.IO.Path.Combine(AppSettings.Folder, file);
         if (!File.Exists(path)) WoodstockDevice.ShowFolder();
-        else System.Diagnostics.Process.Start(
-            new System.Diagnostics.ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true });
+        else System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(NativeMethods.FolderOpener,
+            Environment.OSVersion.Platform == PlatformID.Unix ? $"\"{AppSettings.Folder}\"" : $"/select,\"{path}\"") { UseShellExecute = true });
     }
 }

@@ -1,4 +1,3 @@
-using ValbeVio.Core;
 using ValbeVio.HP91;
 namespace ValbeVio.WinForms;
 

@@ -1,5 +1,5 @@
 // HP67: using ValbeVio.HP67;
-// Topcat: using ValbeVio.HP91;
+using ValbeVio.HP91;
 
 namespace ValbeVio.WinForms;
 

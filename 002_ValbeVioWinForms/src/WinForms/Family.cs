@@ -1,7 +1,7 @@
 // HP01: using ValbeVio.HP01;
 using ValbeVio.HP19C;
 // HP41: using ValbeVio.HP41;
-// Topcat: using ValbeVio.HP91;
+using ValbeVio.HP91;
 using ValbeVio.Spice;
 using ValbeVio.Woodstock;
 // Pioneer: using ValbeVio.Pioneer;
@@ -44,17 +44,17 @@ internal sealed class Family {
         // HP67: case FamilyKind.HP67:
             // HP67: family.Devices = [new HP67Device(family)];
             // HP67: break;
-        // HP19C: case FamilyKind.HP19C:
-            // HP19C: family.Devices = [new HP19Device(family), new HP10Device(family)];
-            // HP19C: family.save = () => {
-                // HP19C: HP19Calculator.Shared.SaveContinuousMemory();
-                // HP19C: HP10Calculator.Shared.SaveContinuousMemory();
-            // HP19C: };
-            // HP19C: break;
-        // Topcat: case FamilyKind.Topcat:
-            // Topcat: family.Devices = TopcatDevices.Create(family);
-            // Topcat: family.save = HP91Calculator.Shared.SaveState;
-            // Topcat: break;
+        case FamilyKind.HP19C:
+            family.Devices = [new HP19Device(family), new HP10Device(family)];
+            family.save = () => {
+                HP19Calculator.Shared.SaveContinuousMemory();
+                HP10Calculator.Shared.SaveContinuousMemory();
+            };
+            break;
+        case FamilyKind.Topcat:
+            family.Devices = TopcatDevices.Create(family);
+            family.save = HP91Calculator.Shared.SaveState;
+            break;
         case FamilyKind.Spice:
             family.Devices = SpiceDevices.Create(family);
             family.save = SpiceBank.Shared.SaveContinuousMemory;

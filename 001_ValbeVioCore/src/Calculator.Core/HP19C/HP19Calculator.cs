@@ -9,9 +9,9 @@ public sealed class HP19Calculator
     public const int CellCount = 13;
 
     public static readonly ProgramMemory ProgramMemory = new ProgramMemory   // the 98 line memory shared by the HP-29C and the HP-19C
-        (name: "HP29C", folder: "HP19Programs", family: "HP19C", legacy: "HP19",
-            codes: ProgramCodeTable.Hp29, lines: 98, columns: 45, wide: true,
-            loadRun: [0b01000001, 0b01000110], loadPrgm: [0b01000000, 0b01000010]);
+        (Library: "HP29C", UserFile: "HP19Programs", Folder: "HP19C", Header: "HP19",
+            Codes: ProgramCodeTable.Hp29, Steps: 98, FirstRegister: 45, Descending: true,
+            LoadKeysRUN: [0b01000001, 0b01000110], LoadKeysPRGM: [0b01000000, 0b01000010]);
             
     public IReadOnlyList<string> Paper
     {
@@ -225,7 +225,7 @@ public sealed class HP19Calculator
         {
             for (int index = 0; index < act.RamSize; index++) 
             {
-                act.Ram[index] = ramData[(index*7)..(index*7+7)];
+                act.Ram[index] = ramData.Skip(index*7).Take(7).ToArray();
             }
         }
         else 

@@ -76,7 +76,7 @@ public static class Keyboard
     };
 
     // Keys with light label text.
-    public static readonly IReadOnlySet<string> LightKeys =
+    public static readonly ISet<string> LightKeys =
         new HashSet<string> { "−", "7", "8", "9", "+", "4", "5", "6", "×", "1", "2", "3", "÷", "0", ".", "R/S" };
 
     // Keyboard-to-key mapping for desktop use (lowercase, ASCII).

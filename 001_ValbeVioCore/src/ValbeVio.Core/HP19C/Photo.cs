@@ -30,12 +30,12 @@ public static class Photo
 
     public static LEDLayout Led(DisplayStyle style) => style switch
     {
-        DisplayStyle.Plasma => new LEDLayout(
-            Origin: new PointF(65, 277), CharSize: new SizeF(12.35f, 16.25f), Pitch: 10.15f,
-            SegmentThickness: 0.12f, HasPunctuation: true, HasColon: false, HasDigitComma: true, AnnunciatorsAboveText: true),
+        DisplayStyle.Original => new LEDLayout(
+            Origin: new PointF(65, 277), Cell: new SizeF(12.35f, 16.25f), Spacing: 10.15f,
+            Thickness: 0.12f, SquareCorners: true, TriangularPoint: false, CenteredPoint: true, LogoPoint: true),
         _ => new LEDLayout(
-            Origin: new PointF(59, 267), CharSize: new SizeF(18, 34), Pitch: 5,
-            SegmentThickness: 0.18f, HasPunctuation: false, HasColon: false, HasDigitComma: true, AnnunciatorsAboveText: false)
+            Origin: new PointF(59, 267), Cell: new SizeF(18, 34), Spacing: 5,
+            Thickness: 0.18f, SquareCorners: false, TriangularPoint: false, CenteredPoint: true, LogoPoint: false)
     };
 
     public static float PowerKnobX(PowerSwitch position) => position switch

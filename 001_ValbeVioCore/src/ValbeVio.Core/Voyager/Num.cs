@@ -346,7 +346,7 @@ namespace ValbeVio.Voyager
                 return Zero;
             }
 
-            UInt128 p = (UInt128)a.Mantissa * b.Mantissa;
+            System.Numerics.BigInteger p = (System.Numerics.BigInteger)a.Mantissa * b.Mantissa;
 
             //128 bit product scaled back to eleven digits with rounding
             ulong q = (ulong)( p / Pow10[9] );
@@ -367,7 +367,7 @@ namespace ValbeVio.Voyager
             }
 
             // Scale the dividend so the quotient keeps ten digits plus a guard digit for rounding
-            ulong q = (ulong)( (UInt128)a.Mantissa * Pow10[11] / b.Mantissa );
+            ulong q = (ulong)( (System.Numerics.BigInteger)a.Mantissa * Pow10[11] / b.Mantissa );
 
             return Make( a.Negative != b.Negative, q, a.Exponent - b.Exponent - 11 );
         }
@@ -417,7 +417,7 @@ namespace ValbeVio.Voyager
 
         public override readonly bool Equals( object? obj ) => obj is Num other && Equals( other );
 
-        public override readonly int GetHashCode() => HashCode.Combine( Negative, Mantissa, Exponent );
+        public override readonly int GetHashCode() => ( Negative, Mantissa, Exponent ).GetHashCode();
 
         public static Num Of( int value ) => Make( value < 0, (ulong)Math.Abs( (long)value ), 0 );
 

@@ -2,6 +2,8 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using ValbeVio.HP19C;
 using ValbeVio.Woodstock;
+using Photo = ValbeVio.HP19C.Photo;
+using ResourceFile = ValbeVio.HP19C.ResourceFile;
 
 namespace ValbeVio.WinForms;
 
@@ -74,7 +76,7 @@ internal sealed class HP10Device : Device
         }
         if (Photo.PrinterSwitchArea.Contains(p))
         {
-            calc.SetPrintMode(p.X < 272 ? HP10PrintMode.Off : p.X < 300 ? HP10PrintMode.Auto : HP10PrintMode.Manual);
+            calc.SetPrintMode(p.X < 272 ? HP10PrintMode.Display : p.X < 300 ? HP10PrintMode.All : HP10PrintMode.Print);
             return true;
         }
         return false;

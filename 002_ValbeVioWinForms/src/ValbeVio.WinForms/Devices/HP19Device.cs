@@ -1,6 +1,9 @@
 using System.Drawing.Drawing2D;
 using ValbeVio.HP19C;
 using ValbeVio.Woodstock;
+using Keyboard = ValbeVio.HP19C.Keyboard;
+using Photo = ValbeVio.HP19C.Photo;
+using ResourceFile = ValbeVio.HP19C.ResourceFile;
 
 namespace ValbeVio.WinForms;
 
@@ -70,12 +73,12 @@ internal sealed class HP19Device : Device
     {
         if (Photo.PowerSwitchArea.Contains(p))
         {
-            calc.SetPower(p.X < 100 ? PowerSwitch.Off : p.X < 130 ? PowerSwitch.Loading : PowerSwitch.On);
+            calc.SetPower(p.X < 100 ? PowerSwitch.Off : p.X < 130 ? PowerSwitch.Prgm : PowerSwitch.Run);
             return true;
         }
         if (Photo.PrinterSwitchArea.Contains(p))
         {
-            calc.SetPrinterMode(p.X < 272 ? PrinterMode.Off : p.X < 300 ? PrinterMode.Auto : PrinterMode.Manual);
+            calc.SetPrinterMode(p.X < 272 ? PrinterMode.Man : p.X < 300 ? PrinterMode.Trace : PrinterMode.Norm);
             return true;
         }
         return false;

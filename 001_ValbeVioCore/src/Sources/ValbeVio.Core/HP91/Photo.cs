@@ -25,7 +25,7 @@ public static class Photo
 
     public static ValbeVio.Woodstock.LEDLayout Led(DisplayStyle style)
     {
-        return style == DisplayStyle.Seven
+        return style == DisplayStyle.Original
             ? new(new(190, 226), new(22, 28), 7.5f, 0.13f, true, false, true, false)
             : new(new(178, 218), new(26, 44), 4.5f, 0.18f, false, false, true, false);
     }
