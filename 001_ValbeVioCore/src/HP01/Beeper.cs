@@ -30,10 +30,10 @@ public static class Beeper
         using var stream = new MemoryStream();
         using var writer = new BinaryWriter(stream);
         var dataBytes = totalSamples * 2;
-        writer.Write("RIFF"u8);
+        writer.Write("RIFF"u8.ToArray());
         writer.Write(36 + dataBytes);
-        writer.Write("WAVE"u8);
-        writer.Write("fmt "u8);
+        writer.Write("WAVE"u8.ToArray());
+        writer.Write("fmt "u8.ToArray());
         writer.Write(16);
         writer.Write((short)1);
         writer.Write((short)1);       // mono
@@ -41,7 +41,7 @@ public static class Beeper
         writer.Write(sampleRate * 2);
         writer.Write((short)2);
         writer.Write((short)16);
-        writer.Write("data"u8);
+        writer.Write("data"u8.ToArray());
         writer.Write(dataBytes);
 
         for (int i = 0; i < totalSamples; i++)

@@ -54,6 +54,16 @@ public sealed class HP01Watch : IHP01Hardware
     bool romVersionPatent;
 
     public WatchCell[] DisplayCells { get; private set; }
+
+    /// <summary>Loads the chosen microcode, then continues from the saved state or starts from the system clock.</summary>
+    HP01Watch()
+    {
+        romVersionPatent = AppSettings.Shared.State.ContainsKey(PatentKey);
+        DisplayCells = Blank();
+        if (ROMLoader.Load(RomFile(romVersionPatent)) is { } image)
+            act = new ACT(image) { Hardware = this };
+        if (!RestoreState()) PowerOn(ClockStart.System);
+    }
     public bool IsAvailable => act != null;
     public bool IsActive { get; set; }
 
@@ -178,7 +188,7 @@ public sealed class HP01Watch : IHP01Hardware
         UpdateDisplay();
     }
 
-    static double UnixNow => (DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds;
+    static double UnixNow => (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
 
     void UpdateHardware()
     {
@@ -248,7 +258,7 @@ public sealed class HP01Watch : IHP01Hardware
         var day = Day1900.AddDays(Number(6, 6));
         day = day.AddHours(Number(4, 2)).AddMinutes(Number(2, 2));
         var date = day.AddSeconds(Number(0, 2));
-        var unix = (new DateTimeOffset(date, TimeZoneInfo.Local.GetUtcOffset(date)) - DateTimeOffset.UnixEpoch).TotalSeconds;
+        var unix = (new DateTimeOffset(date, TimeZoneInfo.Local.GetUtcOffset(date)) - new DateTimeOffset(1970, 1, 1, 0, 0, 0, TimeSpan.Zero)).TotalSeconds;
         var now = UnixNow;
         if (resetFraction)
             clockOffset = unix - now;

@@ -1,4 +1,4 @@
-// HP01: using ValbeVio.HP01;
+using ValbeVio.HP01;
 using ValbeVio.HP19C;
 // HP41: using ValbeVio.HP41;
 using ValbeVio.HP91;
@@ -71,10 +71,10 @@ internal sealed class Family {
             // Pioneer: family.Devices = PioneerDevices.Create(family);
             // Pioneer: family.save = Pioneer.CalculatorBank.Shared.SaveContinuousMemory;
             // Pioneer: break;
-        // HP01: case FamilyKind.HP01:
-            // HP01: family.Devices = HP01Devices.Create(family);
-            // HP01: family.save = HP01Watch.Shared.SaveState;
-            // HP01: break;
+        case FamilyKind.HP01:
+            family.Devices = HP01Devices.Create(family);
+            family.save = HP01Watch.Shared.SaveState;
+            break;
         }
         return family;
     }

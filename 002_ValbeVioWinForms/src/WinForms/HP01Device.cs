@@ -5,7 +5,9 @@ using System.Media;
 
 using ValbeVio.Woodstock;
 using ValbeVio.HP01;
-using ValbeVio.Language;
+using LEDLayout = ValbeVio.HP01.LEDLayout;
+using Photo = ValbeVio.HP01.Photo;
+using ResourceFile = ValbeVio.HP01.ResourceFile;
 using Key = ValbeVio.HP01.Key;
 using Keyboard = ValbeVio.HP01.Keyboard;
 
@@ -217,14 +219,17 @@ internal static class HP01LedPainter {
 				new PointF(p1.X + (p2.X - p1.X) * 2 / 3, p1.Y + (p2.Y - p1.Y) * 2 / 3),
 				new PointF(p3.X + (p2.X - p3.X) * 2 / 3, p3.Y + (p2.Y - p3.Y) * 2 / 3), p3);
 			path.AddLine(p3, new PointF(right + half, y));
-			using (var pen = new Pen(Color.Black, thickness) {
+			using var pen = new Pen(brush, thickness) {
 				LineJoin = LineJoin.Round,
 				StartCap = LineCap.Flat,
 				EndCap = LineCap.Flat
-			}) path.Widen(pen);
+			};
+			// libgdiplus (Mono) has no Widen: there the slanted centre line is stroked instead.
+			if (!NativeMethods.IsMono) path.Widen(pen);
 			using var slant = new Matrix(1, 0, -Slant, 1, o.X + h * Slant, o.Y);
 			path.Transform(slant);
-			g.FillPath(brush, path);
+			if (NativeMethods.IsMono) g.DrawPath(pen, path);
+			else g.FillPath(brush, path);
 		}
 
 		void Fill(Segment segment, PointF[] points) {
@@ -248,17 +253,17 @@ internal static class HP01LedPainter {
 				dotRadius * 2, dotRadius * 2);
 		}
 
-		if (hooked) Hooked(Segment.Top, top, true); else Fill(Segment.Top, Horizontal(top));
-		Fill(Segment.Middle, Horizontal(mid));
-		if (hooked) Hooked(Segment.Bottom, bottom, false); else Fill(Segment.Bottom, Horizontal(bottom));
-		Fill(Segment.TopLeft, hooked
+		if (hooked) Hooked(Segment.A, top, true); else Fill(Segment.A, Horizontal(top));
+		Fill(Segment.G, Horizontal(mid));
+		if (hooked) Hooked(Segment.D, bottom, false); else Fill(Segment.D, Horizontal(bottom));
+		Fill(Segment.F, hooked
 			? Vertical(left, top + hook + gap + half, mid, flatTop: true)
 			: Vertical(left, top, mid, flatTop: square));
-		Fill(Segment.BottomLeft, hooked
+		Fill(Segment.E, hooked
 			? Vertical(left, mid, bottom - hook - gap - half, flatBottom: true)
 			: Vertical(left, mid, bottom, flatBottom: square));
-		Fill(Segment.TopRight, Vertical(right, top, mid, flatTop: square));
-		Fill(Segment.BottomRight, Vertical(right, mid, bottom, flatBottom: square));
+		Fill(Segment.B, Vertical(right, top, mid, flatTop: square));
+		Fill(Segment.C, Vertical(right, mid, bottom, flatBottom: square));
 		// The point sits at the bottom of the digit, the colon at 30 % and 70 % of its height.
 		if (cell.Point) Dot(bottom);
 		if (cell.Colon) { Dot(h * 0.3f); Dot(h * 0.7f); }

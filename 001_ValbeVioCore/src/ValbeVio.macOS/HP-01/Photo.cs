@@ -13,7 +13,7 @@ public static class Photo
 
     public static LEDLayout Led(DisplayStyle style) => style switch
     {
-        DisplayStyle.Bush => new LEDLayout(new PointF(174, 175), new SizeF(24, 35), 25, 0.16f, true, true),
+        DisplayStyle.Original => new LEDLayout(new PointF(174, 175), new SizeF(24, 35), 25, 0.16f, true, true),
         _ => new LEDLayout(new PointF(170, 166), new SizeF(32, 52), 17, 0.19f, false, false),
     };
 }
