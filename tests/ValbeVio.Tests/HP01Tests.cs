@@ -23,9 +23,13 @@ public class HP01Tests
 
     private static string Time(DateTime t) => $"{t:mm}:{t:ss}";
 
-    /// <summary>Runs the watch until it shows <paramref name="count"/> (any, when null) and the time now as MM:SS.</summary>
-    private static void RunUntilTime(Device device, string? count = null) =>
+    /// <summary>Runs the watch until it shows <paramref name="count"/> (any, when null) and the time now as MM:SS,
+    /// and on until it sleeps again.</summary>
+    private static void RunUntilTime(Device device, string? count = null)
+    {
         Drive.RunUntil(device, () => Display() == (count ?? Display().Substring(0, 2)) + " " + Time(DateTime.Now) + " " ? "now" : Display(), "now");
+        Drive.RunFor(device, 0.05);
+    }
 
     [Fact]
     public void RoundKeysWakeTheWatchWithTheirCodes()
