@@ -26,9 +26,9 @@ internal sealed class Family {
     private static Family Create(FamilyKind kind) {
         Family family = new() { Name = NameOf(kind) };
         switch (kind) {
-        // Classic: case FamilyKind.Classic:
-            // Classic: family.Devices = ClassicDevices.Create(family);
-            // Classic: break;
+        case FamilyKind.Classic:
+            family.Devices = ClassicDevices.Create(family);
+            break;
         case FamilyKind.Woodstock:
         case FamilyKind.WoodstockAll: {
             bool all = kind == FamilyKind.WoodstockAll;

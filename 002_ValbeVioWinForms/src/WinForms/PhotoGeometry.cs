@@ -8,8 +8,8 @@ internal sealed record PhotoGeometry(SizeF PhotoSize, PointF Inset, double MacSc
     // Voyager: public static readonly PhotoGeometry Voyager = new(ValbeVio.Voyager.Photo.Size, ValbeVio.Voyager.Photo.Inset, 1, 2);
     public static readonly PhotoGeometry HP19C = new(ValbeVio.HP19C.Photo.Size, ValbeVio.HP19C.Photo.Inset, 1, 2.5f);
     public static readonly PhotoGeometry Spice = new(ValbeVio.Spice.Photo.Size, ValbeVio.Spice.Photo.Inset, 1.3, 2.5f);
-    // Classic: public static readonly PhotoGeometry Classic = new(ValbeVio.Classic.Photo.Size, ValbeVio.Classic.Photo.Inset, 1.3, 2.5f);
-    // Classic: public static readonly PhotoGeometry ClassicHp65 = Classic with {PhotoSize = ValbeVio.Classic.Photo.Hp65Size};
+    public static readonly PhotoGeometry Classic = new(ValbeVio.Classic.Photo.Size, ValbeVio.Classic.Photo.Inset, 1.3, 2.5f);
+    public static readonly PhotoGeometry ClassicHp65 = Classic with {PhotoSize = ValbeVio.Classic.Photo.Hp65Size};
     public static readonly PhotoGeometry HP01 = new(ValbeVio.HP01.Photo.Size, ValbeVio.HP01.Photo.Inset, 0.2777777777777778, 2);
     // HP41: public static readonly PhotoGeometry HP41 = new(ValbeVio.HP41.Photo.Size, ValbeVio.HP41.Photo.Inset, 0.9, 2.5f);
     public static readonly PhotoGeometry HP91 = new(ValbeVio.HP91.Photo.Size, ValbeVio.HP91.Photo.Inset, 0.62, 4);

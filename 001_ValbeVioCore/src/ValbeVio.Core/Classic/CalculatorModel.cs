@@ -188,7 +188,7 @@ public sealed class CalculatorModel
     public IReadOnlyDictionary<char, KeyID> LetterKeys { get; init; } = new Dictionary<char, KeyID>();
     public IReadOnlyDictionary<KeyID, string> BlueLabels { get; init; } = new Dictionary<KeyID, string>();
     /// <summary>Rows whose keys are gray.</summary>
-    public IReadOnlySet<int> GrayKeyRows { get; init; } = new HashSet<int>();
+    public ISet<int> GrayKeyRows { get; init; } = new HashSet<int>();
 
     public byte? KeyCode(KeyID key) => key.Row < KeyCodes.Length && key.Column < KeyCodes[key.Row].Length ? KeyCodes[key.Row][key.Column] : null;
 }

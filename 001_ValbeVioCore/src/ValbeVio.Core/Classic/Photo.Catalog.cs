@@ -13,13 +13,13 @@ public static class Photo
         if (style == DisplayStyle.Original)
         {
             digitHeight = model.LedDigitBottom - model.LedDigitTop;
-            digitWidth = MathF.Min(digitHeight * 0.92f, pitch * 0.7f);
+            digitWidth = Math.Min(digitHeight * 0.92f, pitch * 0.7f);
             gap = 0.12f;
             top = model.LedDigitTop;
         }
         else
         {
-            digitHeight = MathF.Min(model.LedWindow.Height * 0.55f, 22);
+            digitHeight = Math.Min(model.LedWindow.Height * 0.55f, 22);
             digitWidth = pitch * 0.75f;
             gap = 0.15f;
             top = model.LedWindow.Y + model.LedWindow.Height / 2 - digitHeight / 2;

@@ -6,6 +6,13 @@ using UserPrograms = ValbeVio.Woodstock.UserPrograms;
 
 namespace ValbeVio.WinForms;
 
+/// <summary>One device per classic calculator model.</summary>
+internal static class ClassicDevices
+{
+    public static IReadOnlyList<Device> Create(Family family) =>
+        CalculatorModel.All.Select(model => (Device)new ClassicDevice(family, model)).ToList();
+}
+
 /// <summary>The Classic family device, including the HP-65 card reader.</summary>
 internal sealed class ClassicDevice : Device
 {
@@ -66,7 +73,7 @@ internal sealed class ClassicDevice : Device
 
     // --- photo interaction ---
 
-    public override IReadOnlyList<(int code, RectangleF rect)> Keys =>
+    public override IReadOnlyList<(int Code, RectangleF Rect)> Keys =>
         Photo.AllKeys.Select(k => (k.Code, Model.KeyLayout.Rect(k))).ToList<(int, RectangleF)>();
 
     public override void KeyDown(int code) => calc.KeyDown(KeyID.From(code));

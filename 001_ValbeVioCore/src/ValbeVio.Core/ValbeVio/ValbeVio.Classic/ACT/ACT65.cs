@@ -390,6 +390,7 @@ public sealed class ACT65 : IProcessor
                     case 4: OpCToStack(); break;
                     case 6: OpStackToA(); break;
                     case 8: DisplayOn = false; break;
+                    case 10: Decompress(m, c); break; // m -> c, as on the ACT
                     case 12: OpDownRotate(); break;
                     case 14: OpClearReg(); break;
                 }
