@@ -62,21 +62,22 @@ internal static class Drive
     }
 
     /// <summary>Answers the next dialog: types <paramref name="name"/> into the name dialog, or confirms a message.</summary>
-    public static Task Answer(string? name = null) => Task.Run(() =>
+    public static Task Answer(string? name = null, DialogResult result = DialogResult.OK) => Task.Run(() =>
     {
         var dialog = RunningApp.WaitFor(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal));
         dialog.Invoke(() =>
         {
             if (name is not null) ((TextBox)RunningApp.Field(dialog, "name")).Text = name;
-            dialog.DialogResult = DialogResult.OK;
+            dialog.DialogResult = result;
         });
     });
 
-    /// <summary>Saves the calculator's program through the Save program menu, answering its dialog.</summary>
-    public static void Save(Device device, string entry, string? name = null)
+    /// <summary>Saves through the Save program menu (or another save menu), answering its dialog.</summary>
+    public static void Save(Device device, string entry, string? name = null, string menu = "",
+        DialogResult result = DialogResult.OK)
     {
-        var answered = Answer(name);
-        Choose(device, Strings.SaveProgram, entry);
+        var answered = Answer(name, result);
+        Choose(device, menu.Length == 0 ? Strings.SaveProgram : menu, entry);
         answered.Wait();
     }
 }

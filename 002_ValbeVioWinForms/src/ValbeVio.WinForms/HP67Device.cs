@@ -1,6 +1,5 @@
 using System.Linq;
 using ValbeVio.HP67;
-using ValbeVio.Woodstock;
 namespace ValbeVio.WinForms;
 
 internal sealed class HP67Device : Device
@@ -124,7 +123,7 @@ internal sealed class HP67Device : Device
     {
         var path = UserPrograms.FolderFor(Memory);
         System.Diagnostics.Process.Start(
-            new System.Diagnostics.ProcessStartInfo("explorer.exe", $"\"{path}\"") { UseShellExecute = true });
+            new System.Diagnostics.ProcessStartInfo(NativeMethods.FolderOpener, $"\"{path}\"") { UseShellExecute = true });
     }
 
     ToolStripItem[] Items(IEnumerable<CalculatorProgram> programs) =>
@@ -212,7 +211,7 @@ internal sealed class HP67Device : Device
 
     static string? AskName(IWin32Window owner, string title, string? initial)
     {
-        using var dialog = new NameDialog(title, initial ?? "", disableCancel: true);
+        using var dialog = new NameDialog(title, initial ?? "", selectAll: true);
         return dialog.ShowDialog(owner) == DialogResult.OK ? dialog.ProgramName : null;
     }
 }

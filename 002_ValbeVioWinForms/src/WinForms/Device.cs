@@ -1,4 +1,4 @@
-// HP67: using ValbeVio.HP67;
+using ValbeVio.HP67;
 using ValbeVio.HP91;
 
 namespace ValbeVio.WinForms;

@@ -36,14 +36,14 @@ internal sealed class Family {
             family.save = () => {
                 MicrocodeBank.Shared.SaveContinuousMemory();
                 if (!all) return;
-                // WoodstockAll: HP19Calculator.Shared.SaveContinuousMemory();
-                // WoodstockAll: HP10Calculator.Shared.SaveContinuousMemory();
+                HP19Calculator.Shared.SaveContinuousMemory();
+                HP10Calculator.Shared.SaveContinuousMemory();
             };
             break;
         }
-        // HP67: case FamilyKind.HP67:
-            // HP67: family.Devices = [new HP67Device(family)];
-            // HP67: break;
+        case FamilyKind.HP67:
+            family.Devices = [new HP67Device(family)];
+            break;
         case FamilyKind.HP19C:
             family.Devices = [new HP19Device(family), new HP10Device(family)];
             family.save = () => {

@@ -279,7 +279,7 @@ public sealed class MicrocodeCalculator
         }
     }
 
-    private static DisplayCell[] CellsFrom(ACT act)
+    internal static DisplayCell[] CellsFrom(ACT act)
     {
         if (!act.DisplayOn)
             return Blank();     // display off

@@ -20,12 +20,12 @@ internal static class WoodstockDevices
 	{
 		MicrocodeCalculator.Beep = () => System.Media.SystemSounds.Beep.Play();
 		List<Device> devices = [.. CalculatorModel.All.Select(m => new WoodstockDevice(family, m))];
-		// WoodstockAll: if (all)
-		// WoodstockAll: {
-			// WoodstockAll: devices.Add(item: new HP19Device(family));
-			// WoodstockAll: devices.Add(item: new HP67Device(family));
-			// WoodstockAll: devices.Add(item: new HP10Device(family));
-		// WoodstockAll: }
+		if (all)
+		{
+			devices.Add(item: new HP19Device(family));
+			devices.Add(item: new HP67Device(family));
+			devices.Add(item: new HP10Device(family));
+		}
 		return devices;
 	}
 }

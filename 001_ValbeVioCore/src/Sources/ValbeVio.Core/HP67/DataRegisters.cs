@@ -1,7 +1,5 @@
 namespace ValbeVio.HP67;
 
-using ValbeVio.HP67.Resources;
-
 /// <summary>The fixed data-register storage layout and helpers that leave the contents of storage alone.</summary>
 public static class DataRegisters
 {

@@ -1,7 +1,6 @@
 namespace ValbeVio.HP67;
 
 using System.IO;
-using ValbeVio.HP67.Resources;
 
 /// <summary>Reads and parses the data registers file (no I/O of its own).</summary>
 public static class DataFile

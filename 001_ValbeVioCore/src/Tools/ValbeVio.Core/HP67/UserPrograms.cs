@@ -72,9 +72,9 @@ public sealed class UserPrograms
         List<CalculatorProgram> programs = Programs(memory).ToList();
         int index = number is { } n ? programs.FindIndex(p => p.Number == n) : -1;
         if (index >= 0)
-            programs[index] = new CalculatorProgram(programs[index].Number, name, steps, state: state);
+            programs[index] = new CalculatorProgram(programs[index].Number, name, steps, null, state);
         else
-            programs.Add(new CalculatorProgram(programs.Count + 1, name, steps, state: state));
+            programs.Add(new CalculatorProgram(programs.Count + 1, name, steps, null, state));
         Write(programs, memory);
     }
 
