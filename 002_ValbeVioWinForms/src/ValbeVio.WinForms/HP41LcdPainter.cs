@@ -405,7 +405,7 @@ internal static class HP41LcdPainter
 
         void Obl(float x1, float y1, float x2, float y2)
         {
-            float dx = x2 - x1, dy = y2 - y1, length = MathF.Sqrt(dx * dx + dy * dy);
+            float dx = x2 - x1, dy = y2 - y1, length = (float)Math.Sqrt(dx * dx + dy * dy);
             float px = -dy / length * t * 0.45f, py = dx / length * t * 0.45f;
             Poly([(x1 + px, y1 + py), (x2 + px, y2 + py), (x2 - px, y2 - py), (x1 - px, y1 - py)]);
         }
@@ -508,7 +508,7 @@ internal static class HP41LcdPainter
         {
             float v0 = h * LowerDotY, u0 = dotX + radius * 0.2f, v0b = v0 + radius * 0.5f;
             float u1 = dotX - radius * 1.2f, v1 = v0 + radius + h * 0.09f;
-            float dx = u1 - u0, dy = v1 - v0b, length = MathF.Sqrt(dx * dx + dy * dy);
+            float dx = u1 - u0, dy = v1 - v0b, length = (float)Math.Sqrt(dx * dx + dy * dy);
             float px = -dy / length * t * 0.45f, py = dx / length * t * 0.45f;
             polygons.Add(
             [

@@ -1,6 +1,6 @@
 using ValbeVio.HP01;
 using ValbeVio.HP19C;
-// HP41: using ValbeVio.HP41;
+using ValbeVio.HP41;
 using ValbeVio.HP91;
 using ValbeVio.Spice;
 using ValbeVio.Woodstock;
@@ -59,10 +59,10 @@ internal sealed class Family {
             family.Devices = SpiceDevices.Create(family);
             family.save = SpiceBank.Shared.SaveContinuousMemory;
             break;
-        // HP41: case FamilyKind.HP41:
-            // HP41: family.Devices = HP41Devices.Create(family);
-            // HP41: family.save = ValbeVio.HP41.CalculatorBank.Shared.SaveContinuousMemory;
-            // HP41: break;
+        case FamilyKind.HP41:
+            family.Devices = HP41Devices.Create(family);
+            family.save = ValbeVio.HP41.CalculatorBank.Shared.SaveContinuousMemory;
+            break;
         // Voyager: case FamilyKind.Voyager:
             // Voyager: family.Devices = VoyagerDevices.Create(family);
             // Voyager: family.save = Voyager.CalculatorBank.Shared.SaveContinuousMemory;

@@ -11,7 +11,7 @@ internal sealed record PhotoGeometry(SizeF PhotoSize, PointF Inset, double MacSc
     public static readonly PhotoGeometry Classic = new(ValbeVio.Classic.Photo.Size, ValbeVio.Classic.Photo.Inset, 1.3, 2.5f);
     public static readonly PhotoGeometry ClassicHp65 = Classic with {PhotoSize = ValbeVio.Classic.Photo.Hp65Size};
     public static readonly PhotoGeometry HP01 = new(ValbeVio.HP01.Photo.Size, ValbeVio.HP01.Photo.Inset, 0.2777777777777778, 2);
-    // HP41: public static readonly PhotoGeometry HP41 = new(ValbeVio.HP41.Photo.Size, ValbeVio.HP41.Photo.Inset, 0.9, 2.5f);
+    public static readonly PhotoGeometry HP41 = new(ValbeVio.HP41.Photo.Size, ValbeVio.HP41.Photo.Inset, 0.9, 2.5f);
     public static readonly PhotoGeometry HP91 = new(ValbeVio.HP91.Photo.Size, ValbeVio.HP91.Photo.Inset, 0.62, 4);
     public static readonly PhotoGeometry HP67 = new(ValbeVio.HP67.Photo.Size, ValbeVio.HP67.Photo.Inset, 0.48, 5);
     // Pioneer: public static readonly PhotoGeometry Pioneer = new(ValbeVio.Pioneer.Photo.Size, ValbeVio.Pioneer.Photo.Inset, 0.56, 4);

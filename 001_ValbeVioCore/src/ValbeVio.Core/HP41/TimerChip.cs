@@ -62,8 +62,8 @@ public sealed class TimerChip : NutPeripheral
                 t.Scratch[c] = (byte[])reg.Clone();
                 break;
             case 5:
-                t.Interval = reg[..5];
-                t.IntervalCount = reg[..5];
+                t.Interval = reg.Take(5).ToArray();
+                t.IntervalCount = reg.Take(5).ToArray();
                 t.Status |= Iten;
                 break;
             case 7:

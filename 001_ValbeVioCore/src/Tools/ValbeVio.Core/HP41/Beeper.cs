@@ -16,7 +16,7 @@ public sealed class Beeper
     private float lastInput, lastOutput;
     private double samplePosition;
 
-    private static float Level(byte fo) => System.Numerics.BitOperations.PopCount(fo) / 8f;
+    private static float Level(byte fo) => Convert.ToString(fo, 2).Count(bit => bit == '1') / 8f;
 
     public void Record(long cycle, byte fo) => events.Add((cycle, Level(fo)));
 

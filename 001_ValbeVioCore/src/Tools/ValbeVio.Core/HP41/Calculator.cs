@@ -47,8 +47,8 @@ public sealed class Calculator
         Model = model;
 
         var write = new bool[1024];
-        Array.Fill(write, true, 0, 16);
-        Array.Fill(write, true, model.HasTimerAndExtendedMemory ? 64 : 192, 512 - (model.HasTimerAndExtendedMemory ? 64 : 192));
+        for (int i = 0; i < 16; i++) write[i] = true;
+        for (int i = model.HasTimerAndExtendedMemory ? 64 : 192; i < 512; i++) write[i] = true;
         if (model.HasTimerAndExtendedMemory)
         {
             timer = new TimerChip();
