@@ -2,6 +2,9 @@ using System.Text.Json;
 using ValbeVio.HP41;
 using ValbeVio.Voyager;
 using ValbeVio.WinForms;
+using Calculator = ValbeVio.HP41.Calculator;
+using CalculatorBank = ValbeVio.HP41.CalculatorBank;
+using CalculatorModel = ValbeVio.HP41.CalculatorModel;
 
 namespace ValbeVio.Tests;
 

@@ -48,10 +48,17 @@ internal sealed class RunningApp : IDisposable
 
     public void MouseUp() => On(form => Call(form, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
 
+    /// <summary>A point on the photo below the keys, in photo coordinates.</summary>
+    private PointF BelowTheKeys => On(form =>
+    {
+        var size = ((Device)Field(form, "shown")).Geometry.PhotoSize;
+        return new PointF(size.Width / 2, size.Height - 5);
+    });
+
     /// <summary>Right-clicks the photo and clicks the context menu's entry at the end of <paramref name="path"/>.</summary>
     public void ChooseFromMenu(params string[] path)
     {
-        MouseDown(MouseButtons.Right, new PointF(140, 530));
+        MouseDown(MouseButtons.Right, BelowTheKeys);
         On(form =>
         {
             var menu = (ContextMenuStrip)Field(form, "contextMenu");
@@ -70,7 +77,7 @@ internal sealed class RunningApp : IDisposable
     /// <summary>The texts of the context menu's entries.</summary>
     public string[] MenuTexts()
     {
-        MouseDown(MouseButtons.Right, new PointF(140, 530));
+        MouseDown(MouseButtons.Right, BelowTheKeys);
         return On(form =>
         {
             var menu = (ContextMenuStrip)Field(form, "contextMenu");

@@ -44,6 +44,55 @@ public sealed class Nut
         foreach (var peripheral in peripherals) peripheral.Attach(this);
     }
 
+    /// <summary>
+    /// A Voyager's processor: the ROM from address 0, RAM registers 0 up to a fifth of
+    /// <paramref name="ramRegisters"/> and the rest at the top of the 256 addresses, and the display
+    /// driver's registers 9 and 10.
+    /// </summary>
+    public Nut(ushort[] image, int ramRegisters)
+        : this(Enumerable.Range(0, 1024).Select(r => r < ramRegisters / 5 || r is 9 or 10
+            || r is < 256 && r >= 256 - ramRegisters * 4 / 5).ToArray(), [])
+    {
+        LoadROM(image, 0, 0, false);
+    }
+
+    /// <summary>The live RAM registers by absolute address, 14 digits each.</summary>
+    public byte[][] Ram => ram;
+
+    /// <summary>The status bits S0–S13.</summary>
+    public ushort S { get => (ushort)s; set => s = value & 0x3FFF; }
+
+    public bool Awake => awake;
+
+    /// <summary>Whether the Voyager display blinks (set by 0x030, cleared as the display goes off or toggles).</summary>
+    public bool DisplayBlink { get; private set; }
+
+    /// <summary>
+    /// The Voyager display from its registers 9 and 10, as 11 words: the sign word (0x40 for minus), then the
+    /// ten positions with segments a–g in bits 0–6, the point in bit 7, the comma in bit 8 and the annunciator
+    /// under the position in bit 9. Counting the 112 bits of the two registers from register 9's digit 0 bit 0,
+    /// position n (1–10) has its segments and point at bits 8(n−1) to 8(n−1)+7, its annunciator at 80+n and
+    /// its comma at 90+n; bit 101 is the minus sign. (So the HP-15C's C annunciator, under position 8, is
+    /// register 10, digit 8, bit 0.)
+    /// </summary>
+    public ushort[] DisplaySegments()
+    {
+        bool Bit(int k) => (ram[9 + k / 56][k % 56 / 4] & (1 << (k % 4))) != 0;
+        var words = new ushort[11];
+        if (!DisplayEnable) return words;
+        if (Bit(101)) words[0] = 0x40;
+        for (var position = 1; position <= 10; position++)
+        {
+            var word = 0;
+            for (var j = 0; j < 8; j++)
+                if (Bit(8 * (position - 1) + j)) word |= 1 << j;
+            if (Bit(90 + position)) word |= 0x100;
+            if (Bit(80 + position)) word |= 0x200;
+            words[position] = (ushort)word;
+        }
+        return words;
+    }
+
     /// <summary>Instructions run so far, asleep ones included.</summary>
     public long Cycles { get; private set; }
 
@@ -370,8 +419,8 @@ public sealed class Nut
             case 8: c[4] = (byte)(keyCode >> 4); c[3] = (byte)(keyCode & 15); break;
             case 9: decimalMode = false; break;
             case 10: decimalMode = true; break;
-            case 11: DisplayEnable = false; break;
-            case 12: DisplayEnable = !DisplayEnable; break;
+            case 11: DisplayEnable = false; DisplayBlink = false; break;
+            case 12: DisplayEnable = !DisplayEnable; DisplayBlink = false; break;
             case 13: if (prevCarry) pc = Pop(); break;
             case 14: if (!prevCarry) pc = Pop(); break;
             case 15: pc = Pop(); break;
@@ -382,6 +431,7 @@ public sealed class Nut
     {
         switch (row)
         {
+            case 0: DisplayBlink = true; break;
             case 1: Copy(c, n); break;
             case 2: Copy(n, c); break;
             case 3: (n, c) = (c, n); break;
@@ -455,6 +505,7 @@ public sealed class Nut
         public int ExtFlags { get; set; }
         public bool Awake { get; set; }
         public bool DisplayEnable { get; set; }
+        public bool DisplayBlink { get; set; }
         public int RamAddress { get; set; }
         public int Bank { get; set; }
         public int Selected { get; set; }
@@ -468,7 +519,7 @@ public sealed class Nut
         A = (byte[])a.Clone(), B = (byte[])b.Clone(), C = (byte[])c.Clone(), M = (byte[])m.Clone(), N = (byte[])n.Clone(),
         G = g, P = p, Q = q, QSelected = qSelected, S = s, Carry = carry, Decimal = decimalMode, Pc = pc,
         Stack = (ushort[])stack.Clone(), Fo = Fo, KeyCode = keyCode, KeyFlag = keyFlag, ExtFlags = extFlags,
-        Awake = awake, DisplayEnable = DisplayEnable, RamAddress = ramAddress, Bank = bank,
+        Awake = awake, DisplayEnable = DisplayEnable, DisplayBlink = DisplayBlink, RamAddress = ramAddress, Bank = bank,
         Selected = selected?.Address ?? 0,
         Ram = ram.Select(r => string.Concat(r.Reverse().Select(d => d.ToString("X")))).ToArray(),
         Peripherals = peripherals.ToDictionary(x => x.Address, x => x.SaveState()),
@@ -488,7 +539,7 @@ public sealed class Nut
         g = state.G; p = state.P; q = state.Q; qSelected = state.QSelected; s = state.S & 0x3FFF;
         carry = state.Carry; decimalMode = state.Decimal; pc = state.Pc; stack = (ushort[])state.Stack.Clone();
         Fo = state.Fo; keyCode = state.KeyCode; keyFlag = state.KeyFlag; keyDown = false; extFlags = state.ExtFlags;
-        awake = state.Awake; DisplayEnable = state.DisplayEnable; ramAddress = state.RamAddress; bank = state.Bank;
+        awake = state.Awake; DisplayEnable = state.DisplayEnable; DisplayBlink = state.DisplayBlink; ramAddress = state.RamAddress; bank = state.Bank;
         selected = peripherals.FirstOrDefault(x => x.Address == state.Selected);
         for (var i = 0; i < ram.Length; i++)
             for (var d = 0; d < Digits; d++)

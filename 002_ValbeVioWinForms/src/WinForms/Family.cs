@@ -5,7 +5,7 @@ using ValbeVio.HP91;
 using ValbeVio.Spice;
 using ValbeVio.Woodstock;
 // Pioneer: using ValbeVio.Pioneer;
-// Voyager: using ValbeVio.Voyager;
+using ValbeVio.Voyager;
 
 namespace ValbeVio.WinForms;
 
@@ -63,10 +63,10 @@ internal sealed class Family {
             family.Devices = HP41Devices.Create(family);
             family.save = ValbeVio.HP41.CalculatorBank.Shared.SaveContinuousMemory;
             break;
-        // Voyager: case FamilyKind.Voyager:
-            // Voyager: family.Devices = VoyagerDevices.Create(family);
-            // Voyager: family.save = Voyager.CalculatorBank.Shared.SaveContinuousMemory;
-            // Voyager: break;
+        case FamilyKind.Voyager:
+            family.Devices = VoyagerDevices.Create(family);
+            family.save = Voyager.CalculatorBank.Shared.SaveContinuousMemory;
+            break;
         // Pioneer: case FamilyKind.Pioneer:
             // Pioneer: family.Devices = PioneerDevices.Create(family);
             // Pioneer: family.save = Pioneer.CalculatorBank.Shared.SaveContinuousMemory;

@@ -5,7 +5,7 @@ namespace ValbeVio.WinForms;
 internal sealed record PhotoGeometry(SizeF PhotoSize, PointF Inset, double MacScale, float KeyTravel)
 {
     public static readonly PhotoGeometry Woodstock = new(ValbeVio.Woodstock.Photo.Size, ValbeVio.Woodstock.Photo.Inset, 1.3, 2.5f);
-    // Voyager: public static readonly PhotoGeometry Voyager = new(ValbeVio.Voyager.Photo.Size, ValbeVio.Voyager.Photo.Inset, 1, 2);
+    public static readonly PhotoGeometry Voyager = new(ValbeVio.Voyager.Photo.Size, ValbeVio.Voyager.Photo.Inset, 1, 2);
     public static readonly PhotoGeometry HP19C = new(ValbeVio.HP19C.Photo.Size, ValbeVio.HP19C.Photo.Inset, 1, 2.5f);
     public static readonly PhotoGeometry Spice = new(ValbeVio.Spice.Photo.Size, ValbeVio.Spice.Photo.Inset, 1.3, 2.5f);
     public static readonly PhotoGeometry Classic = new(ValbeVio.Classic.Photo.Size, ValbeVio.Classic.Photo.Inset, 1.3, 2.5f);

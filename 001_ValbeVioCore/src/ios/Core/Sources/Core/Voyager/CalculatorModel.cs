@@ -17,7 +17,7 @@ public sealed class CalculatorModel
 
     private static Dictionary<char, int> With(IReadOnlyDictionary<char, int> source, params (char letter, int code)[] extra)
     {
-        var copy = new Dictionary<char, int>(source);
+        var copy = source.ToDictionary(p => p.Key, p => p.Value);
         foreach (var (letter, code) in extra)
             copy[letter] = code;
         return copy;
@@ -33,7 +33,7 @@ public sealed class CalculatorModel
             [' '] = 31, ['c'] = 16, ['e'] = 26,
             ['t'] = 22, ['p'] = 43,
         },
-        Emulation = Emulation.Manual,
+        Emulation = EmulationKind.Manual,
         ProgramMemory = ProgramMemory.Hp10c,
     };
 
@@ -84,7 +84,7 @@ public sealed class CalculatorModel
     /// <summary>The key codes of this calculator's letter keys.</summary>
     public required IReadOnlyDictionary<char, int> LetterKeys { get; init; }
 
-    public Emulation Emulation { get; init; }
+    public EmulationKind Emulation { get; init; }
     public ProgramMemory ProgramMemory { get; init; }
     public int RamRegisters { get; init; } = 40;
 

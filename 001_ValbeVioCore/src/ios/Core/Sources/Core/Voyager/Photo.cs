@@ -34,7 +34,7 @@ public static class Photo
     }
 
     /// <summary>The LCD segment layout at <paramref name="style"/>.</summary>
-    public static LCDLayout Lcd(DisplayStyle style) => style == DisplayStyle.TenC
+    public static LCDLayout Lcd(DisplayStyle style) => style == DisplayStyle.Original
         ? new LCDLayout(
             new PointF(118.25f, 44.25f), 27.5f, new SizeF(13.5f, 25),
             0.23f, 0.3f, 0.12f, 18.75f, 4.2f,
