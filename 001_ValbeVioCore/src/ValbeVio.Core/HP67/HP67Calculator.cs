@@ -30,7 +30,7 @@ public sealed class HP67Calculator
 
     private HP67Calculator()
     {
-        rom = ROMLoader.Load("HP67");
+        rom = Spice.ROMLoader.Read(ResourceFile.PathOf("HP67", "obj"));
         PowerOn();
     }
 

@@ -11,9 +11,13 @@ public static class ROMLoader
     /// <summary>
     /// The image of a ROM file, or null if it is missing or not a dump.
     /// </summary>
-    public static ushort[]? Load(string name)
+    public static ushort[]? Load(string name) => Read(ResourceFile.PathOf(name, "obj"));
+
+    /// <summary>
+    /// The image of the dump at <paramref name="path"/>, or null if it is missing or not a dump.
+    /// </summary>
+    public static ushort[]? Read(string? path)
     {
-        var path = ResourceFile.PathOf(name, "obj");
         if (path == null) return null;
         string text;
         try { text = File.ReadAllText(path, Encoding.Latin1); }
