@@ -58,6 +58,6 @@ public class WindowTests
         Assert.Equal("german", saved.GetProperty("language").GetString());
         Assert.Equal(new Size(192, 372), app.On(form => form.Size));
         Assert.Contains("Modell", app.MenuTexts());
-        AppSettings.Shared.Update(s => s.Language = Language.English);
+        app.On(_ => AppSettings.Shared.Update(s => s.Language = Language.English));
     }
 }
