@@ -22,12 +22,13 @@ internal static class Drive
     public static void RunUntil(Device device, Func<string> display, string expected)
     {
         var clock = System.Diagnostics.Stopwatch.StartNew();
-        while (display() != expected && clock.Elapsed.TotalSeconds < 5)
+        string shown;
+        while ((shown = display()) != expected && clock.Elapsed.TotalSeconds < 5)
         {
             device.Tick();
             Thread.Sleep(5);
         }
-        Assert.Equal(expected, display());
+        Assert.Equal(expected, shown);
     }
 
     /// <summary>Presses and releases a key, and gives the ROM time to wait for the next one.</summary>
