@@ -1208,21 +1208,58 @@ namespace ValbeVio.Pioneer
             MapNCE(NCEPort.disp, a, b, ref romOff);
         }
 
+        // the first unconfigured chip of the chain takes its size, then its base
         internal void Config()
         {
+            int k = Unconfigured();
+            if (k < 0)
+                return;
+            if (!sized[k])
+            {
+                chainMask[k] = Npack(C, 5);
+                sized[k] = true;
+            }
+            else
+            {
+                chainBase[k] = Npack(C, 5) & chainMask[k];
+                Remap(k, true);
+            }
         }
 
+        // the chip at the address in c leaves the map
         internal void Uncnfg()
         {
+            int d = Npack(C, 5);
+            for (int k = 0; k < 3 && nCurrentHardware != HardwarePlatform.bert; k++)
+            {
+                if (configured[k] && ((d ^ chainBase[k]) & chainMask[k]) == 0)
+                {
+                    Remap(k, false);
+                    return;
+                }
+            }
         }
 
+        // every chip leaves the map; Bert's RAM stays at 0x8000-0x9FFF
         internal void Reset()
         {
+            for (int k = 0; k < 3; k++)
+                configured[k] = sized[k] = false;
+            if (nCurrentHardware == HardwarePlatform.bert)
+            {
+                chainBase[1] = 0x8000;
+                chainMask[1] = 0xfe000;
+                configured[1] = true;
+            }
+            Map();
         }
         
         internal void C_Eq_Id()
         {
             Nzero(C, 5);
+            int k = Unconfigured();
+            if (k >= 0)
+                Nunpack(C, ChipId[k], 5);
         }
 
         internal void ChipResetMaster()

@@ -4,7 +4,7 @@ using ValbeVio.HP41;
 using ValbeVio.HP91;
 using ValbeVio.Spice;
 using ValbeVio.Woodstock;
-// Pioneer: using ValbeVio.Pioneer;
+using ValbeVio.Pioneer;
 using ValbeVio.Voyager;
 
 namespace ValbeVio.WinForms;
@@ -67,10 +67,10 @@ internal sealed class Family {
             family.Devices = VoyagerDevices.Create(family);
             family.save = Voyager.CalculatorBank.Shared.SaveContinuousMemory;
             break;
-        // Pioneer: case FamilyKind.Pioneer:
-            // Pioneer: family.Devices = PioneerDevices.Create(family);
-            // Pioneer: family.save = Pioneer.CalculatorBank.Shared.SaveContinuousMemory;
-            // Pioneer: break;
+        case FamilyKind.Pioneer:
+            family.Devices = PioneerDevices.Create(family);
+            family.save = Pioneer.CalculatorBank.Shared.SaveContinuousMemory;
+            break;
         case FamilyKind.HP01:
             family.Devices = HP01Devices.Create(family);
             family.save = HP01Watch.Shared.SaveState;

@@ -14,5 +14,5 @@ internal sealed record PhotoGeometry(SizeF PhotoSize, PointF Inset, double MacSc
     public static readonly PhotoGeometry HP41 = new(ValbeVio.HP41.Photo.Size, ValbeVio.HP41.Photo.Inset, 0.9, 2.5f);
     public static readonly PhotoGeometry HP91 = new(ValbeVio.HP91.Photo.Size, ValbeVio.HP91.Photo.Inset, 0.62, 4);
     public static readonly PhotoGeometry HP67 = new(ValbeVio.HP67.Photo.Size, ValbeVio.HP67.Photo.Inset, 0.48, 5);
-    // Pioneer: public static readonly PhotoGeometry Pioneer = new(ValbeVio.Pioneer.Photo.Size, ValbeVio.Pioneer.Photo.Inset, 0.56, 4);
+    public static readonly PhotoGeometry Pioneer = new(ValbeVio.Pioneer.Photo.Size, ValbeVio.Pioneer.Photo.Inset, 0.56, 4);
 }

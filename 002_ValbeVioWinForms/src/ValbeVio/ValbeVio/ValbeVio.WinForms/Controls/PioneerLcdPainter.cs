@@ -94,7 +94,7 @@ internal static class PioneerLcdPainter
     public static void Draw(Graphics g, CalculatorRenderer r, CalculatorModel model, LCDContent content, DisplayStyle style)
     {
         if (content.Pixels.Length == 0) return;
-        var modern = style != DisplayStyle.Classic;
+        var modern = style != DisplayStyle.Original;
         using var shapes = new Shapes();
         switch (model.Display)
         {
