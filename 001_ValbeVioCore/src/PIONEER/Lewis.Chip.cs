@@ -242,10 +242,9 @@ public sealed partial class Lewis
         carry = nonzero;
     }
 
-    // nibble shifts set SB (HST bit 1) when a nonzero nibble or bit falls out
+    // shifts to the right set SB (HST bit 1) when a nonzero nibble or bit falls out
     internal void Nsl(int a, int s)
     {
-        if (r[a + s - 1] != 0) HST |= 2;
         Array.Copy(r, a, r, a + 1, s - 1);
         r[a] = 0;
     }
