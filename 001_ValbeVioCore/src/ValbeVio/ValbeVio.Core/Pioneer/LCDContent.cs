@@ -50,7 +50,7 @@ public sealed class LCDContent
     private static readonly (int Nibble, int Bit, Annunciator Mark)[] Characters12Marks =
         { (0, 1, Annunciator.Shift), (0, 2, Annunciator.Input), (0, 8, Annunciator.Pend), (2, 1, Annunciator.Begin), (2, 2, Annunciator.Battery) };
 
-    public static int Row32Column(int mark) => 5 * ((mark + 1) / 3) + (mark + 1) % 3;
+    private static int Row32Column(int mark) => 5 * ((mark + 1) / 3) + (mark + 1) % 3;
 
     public static LCDContent From(DisplayKind kind, byte[] nib)
     {
