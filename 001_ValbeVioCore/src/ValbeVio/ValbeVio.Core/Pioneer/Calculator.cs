@@ -60,7 +60,7 @@ public sealed class Calculator
     public void Tick()
     {
         long now = Stopwatch.GetTimestamp();
-        double elapsed = Math.Min(Math.Max((now - lastTick) / (double)Stopwatch.Frequency, 0), 1.0);
+        double elapsed = Math.Clamp((now - lastTick) / (double)Stopwatch.Frequency, 0, 1.0);
         lastTick = now;
         if (!isActive || lewis is null) return;
         lewis.Run((ulong)(elapsed * lewis.dwCyclesRate));
