@@ -14,6 +14,9 @@ public sealed class ProgramCodes
     public List<ProgramStep> Decode(List<int> bytes) =>
         bytes.Select(b => new ProgramStep(keycodes(b) ?? [$"{b:X2}"])).ToList();
 
+    /// <summary>Whether a byte decodes to key codes; one listed only as a hex code has no key names.</summary>
+    public bool Knows(int b) => keycodes(b) is not null;
+
     public static readonly ProgramCodes Hp10c = new(b => b < HP10C.AllOps.Count ? HP10C.Keycodes(HP10C.AllOps[b]) : null);
     public static readonly ProgramCodes Hp11c = new(_ => null);
     public static readonly ProgramCodes Hp12c = new(_ => null);

@@ -46,12 +46,12 @@ public sealed class Nut
 
     /// <summary>
     /// A Voyager's processor: the ROM from address 0, RAM registers 0 up to a fifth of
-    /// <paramref name="ramRegisters"/> and the rest at the top of the 256 addresses, and the display
-    /// driver's registers 9 and 10.
+    /// <paramref name="ramRegisters"/> and the rest at the top of the 256 addresses, the display
+    /// driver's registers 9 and 10, and the registers its program memory layout names.
     /// </summary>
-    public Nut(ushort[] image, int ramRegisters)
+    public Nut(ushort[] image, int ramRegisters, IEnumerable<int> named)
         : this(Enumerable.Range(0, 1024).Select(r => r < ramRegisters / 5 || r is 9 or 10
-            || r is < 256 && r >= 256 - ramRegisters * 4 / 5).ToArray(), [])
+            || r is < 256 && r >= 256 - ramRegisters * 4 / 5 || named.Contains(r)).ToArray(), [])
     {
         LoadROM(image, 0, 0, false);
     }
@@ -71,8 +71,8 @@ public sealed class Nut
     /// The Voyager display from its registers 9 and 10, as 11 words: the sign word (0x40 for minus), then the
     /// ten positions with segments a–g in bits 0–6, the point in bit 7, the comma in bit 8 and the annunciator
     /// under the position in bit 9. Counting the 112 bits of the two registers from register 9's digit 0 bit 0,
-    /// position n (1–10) has its segments and point at bits 8(n−1) to 8(n−1)+7, its annunciator at 80+n and
-    /// its comma at 90+n; bit 101 is the minus sign. (So the HP-15C's C annunciator, under position 8, is
+    /// position n (1–10) has its segments and point at bits 8(n−1) to 8(n−1)+7, its annunciator at 79+n and
+    /// its comma at 90+n; bit 101 is the minus sign. (So the HP-15C's C annunciator, under position 9, is
     /// register 10, digit 8, bit 0.)
     /// </summary>
     public ushort[] DisplaySegments()
@@ -87,7 +87,7 @@ public sealed class Nut
             for (var j = 0; j < 8; j++)
                 if (Bit(8 * (position - 1) + j)) word |= 1 << j;
             if (Bit(90 + position)) word |= 0x100;
-            if (Bit(80 + position)) word |= 0x200;
+            if (Bit(79 + position)) word |= 0x200;
             words[position] = (ushort)word;
         }
         return words;

@@ -80,8 +80,9 @@ public static class ProgramLibrary
             lines.Add("NAME " + program.Name);
             lines.Add("");
             List<ProgramStep> steps = memory.Steps(program.Content);
+            List<int> bytes = memory.ProgramBytes(program.Content);
             for (int i = 0; i < steps.Count; i++)
-                lines.Add($"{i + 1:D3}  " + steps[i].Text.PadRight(10) + memory.Names.Mnemonic(steps[i]));
+                lines.Add($"{i + 1:D3}  " + steps[i].Text.PadRight(10) + (memory.Codes.Knows(bytes[i]) ? memory.Names.Mnemonic(steps[i]) : ""));
             if (steps.Count > 0) lines.Add("");
             foreach (int address in memory.Image.Addresses.OrderBy(a => a))
             {

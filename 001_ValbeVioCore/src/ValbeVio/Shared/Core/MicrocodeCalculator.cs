@@ -18,7 +18,7 @@ public sealed class MicrocodeCalculator : Calculator
             ResourceFile.PathOf(model.RomFile, "obj") is string rom &&
             NutROM.Load(rom) is ushort[] image)
         {
-            nut = new Nut(image, model.RamRegisters);
+            nut = new Nut(image, model.RamRegisters, model.ProgramMemory?.Image.Addresses ?? []);
             if (this.LoadState<Nut.State>() is { } saved && nut.Restore(saved)) { UpdateDisplay(); return; }
             Tap(OnKey);   // power on at first run
         }
