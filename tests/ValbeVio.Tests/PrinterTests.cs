@@ -266,6 +266,11 @@ public class PrinterTests
         Assert.Equal(1f, (float)RunningApp.Field(hp91, "paperScroll"));
         Drive.Choose(hp91, Strings.TearOffPaper);
         Assert.Empty(HP91.Paper);
+
+        hp91.KeyDown(button);
+        RunUntilPrinted(hp91, HP91.Paper, " ");     // held, the button advances the paper by blank lines
+        Assert.EndsWith("\n \n", Log("HP91Printer.txt"));
+        hp91.KeyUp();
     }
 
     [Fact]
