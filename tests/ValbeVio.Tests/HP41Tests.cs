@@ -65,7 +65,7 @@ public class HP41Tests
         var (code, rect) = hp41.Keys.First();
         Assert.Equal((24, new RectangleF(64, 177, 67, 23)), (code, rect));
         Press(hp41, code);
-        Assert.Equal("", Lcd(hp41));
+        Drive.RunUntil(hp41, () => Lcd(hp41), "");     // taken once ENTER's tone ends
         Press(hp41, hp41.KeyForChar('7')!.Value);
         Assert.Equal("", Lcd(hp41));
         Press(hp41, hp41.KeyForChar('o')!.Value);
@@ -85,6 +85,33 @@ public class HP41Tests
         Assert.EndsWith("hp41cvh.png", hp41.ImagePath);
         Drive.Choose(hp41, Strings.Housing, Strings.HousingFullnut);
         Assert.EndsWith("hp41cv.png", hp41.ImagePath);
+    }
+
+    [Fact]
+    public void EnterSoundsOneWholeToneUnlessTheSoundIsOff()
+    {
+        var hp41 = Device("hp41cv");
+        var play = HP41.Calculator.PlaySound;
+        List<short[]> sounds = [];
+        HP41.Calculator.PlaySound = sounds.Add;
+        try
+        {
+            Drive.RunFor(hp41, 0.05);
+            Press(hp41, hp41.KeyForKey(Keys.Enter)!.Value);
+            Drive.RunFor(hp41, 0.4);
+            Assert.InRange(Assert.Single(sounds).Length, 0.23 * Beeper.SampleRate, 0.4 * Beeper.SampleRate);   // the stand-in's 0.24 s
+
+            sounds.Clear();
+            Drive.Choose(hp41, Strings.Sound);
+            Press(hp41, hp41.KeyForKey(Keys.Enter)!.Value);
+            Drive.RunFor(hp41, 0.4);
+            Assert.Empty(sounds);
+        }
+        finally
+        {
+            Drive.Choose(hp41, Strings.Sound);
+            HP41.Calculator.PlaySound = play;
+        }
     }
 
     private static byte[] ClockA(Calculator calc)

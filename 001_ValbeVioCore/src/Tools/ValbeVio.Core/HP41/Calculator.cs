@@ -18,6 +18,7 @@ public sealed class Calculator
     private readonly Nut nut;
     private readonly TimerChip? timer;
     private readonly Beeper beeper = new();
+    private readonly List<short> sound = new();
     private byte lastFo;
 
     private long lastTick = Stopwatch.GetTimestamp();
@@ -184,8 +185,14 @@ public sealed class Calculator
         if (count > maxInstructions)
             AdvanceClock((count - maxInstructions) / CalculatorModel.InstructionsPerSecond);
 
+        // The samples of consecutive ticks make one sound, played once a tick brings none
         if (beeper.Flush(nut.Cycles, CalculatorModel.InstructionsPerSecond, SoundEnabled) is { } samples)
-            PlaySound?.Invoke(samples);
+            sound.AddRange(samples);
+        else if (sound.Count > 0)
+        {
+            PlaySound?.Invoke(sound.ToArray());
+            sound.Clear();
+        }
 
         NotifyIfChanged();
     }
