@@ -109,7 +109,7 @@ public class HP41Tests
         }
         finally
         {
-            Drive.Choose(hp41, Strings.Sound);
+            if (!HP41.Calculator.SoundEnabled) Drive.Choose(hp41, Strings.Sound);
             HP41.Calculator.PlaySound = play;
         }
     }
