@@ -161,6 +161,21 @@ public class ClassicTests
         Assert.Empty(Device("hp45").LabelKeys);
     }
 
+    [Fact]
+    public void ResetStartsTheAct65AgainInTheFirstRomGroup()
+    {
+        var rom = new ushort[ACT65.RomSize];
+        rom[0] = 0x028; // display toggle
+        rom[1] = 0x10 << 2 | 3; // GOTO 0x10
+        rom[0x10] = 0x2B4; // ROM group 1 with the next GOTO
+        rom[0x11] = 0x20 << 2 | 3; // GOTO 0x20 in group 1
+        var cpu = new ACT65(rom);
+        for (var i = 0; i < 4; i++) cpu.ExecuteCycle();
+        cpu.Reset();
+        cpu.ExecuteCycle();
+        Assert.True(cpu.DisplayOn);
+    }
+
     /// <summary>A processor whose registers the test sets.</summary>
     private sealed class Registers : IProcessor
     {

@@ -108,7 +108,7 @@ public sealed class ACT65 : IProcessor
     public void Reset()
     {
         carry = prevCarry = DisplayOn = false;
-        delRom = rom = keyBuf = pc = 0;
+        delRom = rom = delGrp = grp = keyBuf = pc = 0;
         p = 0;
         S = 0;
         f = 0;
