@@ -75,6 +75,9 @@ public class HP67Tests
         Assert.Equal(["DEG", "FIX 2"], Calc.ReadState()!.Lines);
         Drive.Save(hp67, Strings.New, "Area");
         Assert.Contains("001  31 25 11 LBL A", File.ReadAllText(file));
+        File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddMinutes(-1)); // changed on disk, then briefly locked
+        using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => UserPrograms.Shared.Save([0xFA], "Lost", null, new ProgramState(), HP67Calculator.ProgramMemory));
         Drive.Choose(hp67, Strings.LoadApplication, "2  Hypotenuse");
         Drive.Save(hp67, "1  Area", "Hypotenuse");
         Calc.LoadProgram(new CalculatorProgram(0, "", [], null!, new ProgramState()));
@@ -100,6 +103,9 @@ public class HP67Tests
 
         Drive.Save(hp67, Strings.New, "Answer", Strings.SaveData);
         Assert.Contains("25  -1.5", File.ReadAllText(file));
+        File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddMinutes(-1)); // changed on disk, then briefly locked
+        using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => UserData.Shared.Save(registers, "Lost", null));
         Calc.LoadData(new DataSet(0, "", Enumerable.Range(0, DataRegisters.Count).Select(_ => DataRegisters.Zero).ToArray(), null));
         Drive.Choose(hp67, Strings.LoadData, "1  Answer");
         Assert.Equal(registers, Calc.ReadData());

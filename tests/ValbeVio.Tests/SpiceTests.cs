@@ -104,6 +104,10 @@ public class SpiceTests
         Drive.Choose(device, Strings.LoadApplication, application);
         Assert.Equal(steps, calc.ReadProgram());
         Drive.Save(device, Strings.New, "First");
+        File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddMinutes(-1)); // changed on disk, then briefly locked
+        using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.DoesNotContain(Drive.MenuItems(device).Single(i => i.Text == Strings.LoadProgram).DropDownItems.Cast<ToolStripItem>(),
+                i => i.Text == "1  First");
         Drive.Save(device, "1  First", "Kept");
         calc.LoadProgram(new CalculatorProgram(0, "", [], null));
         Assert.Empty(calc.ReadProgram());

@@ -123,6 +123,9 @@ public class WoodstockTests
         Assert.Equal([0x32, 0x3A, 0x1D], calc.ReadProgram());
         Drive.Save(hp29c, Strings.New, "Area");
         Assert.Contains("NAME Area", File.ReadAllText(file));
+        File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddMinutes(-1)); // changed on disk, then briefly locked
+        using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => UserPrograms.Shared.Save([0x32], "Lost", null, CalculatorModel.Hp29ProgramMemory));
 
         Drive.Choose(hp29c, Strings.LoadApplication, "2  Hypotenuse");
         Drive.Save(hp29c, "1  Area", "Hypotenuse");

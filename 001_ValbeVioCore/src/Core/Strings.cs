@@ -76,6 +76,8 @@ public static class Strings
     public static string Save => L("Speichern", "Save");
     public static string Cancel => L("Abbrechen", "Cancel");
     public static string SaveFailed => L("Speichern fehlgeschlagen", "Saving failed");
+    public static string FileNotRead(string file) =>
+        L($"Die Datei {file} konnte nicht gelesen werden.", $"The file {file} could not be read.");
 
     /// <summary>The ROM file is missing.</summary>
     public static string RomMissing(string file) =>

@@ -78,6 +78,8 @@ public sealed class UserPrograms
         }
         catch (IOException)
         {
+            files.Remove(memory.UserFile); // not cached: read again next time, and not written over
+            return programs;
         }
         files[memory.UserFile] = programs;
         return programs;
@@ -96,7 +98,7 @@ public sealed class UserPrograms
         }
         else
         {
-            programs.Add(new CalculatorProgram(programs.Count + 1, name, steps, null));
+            programs.Add(new CalculatorProgram(programs.Select(p => p.Number).DefaultIfEmpty().Max() + 1, name, steps, null));
         }
         Write(programs, memory);
     }
@@ -114,6 +116,10 @@ public sealed class UserPrograms
 
     private void Write(List<CalculatorProgram> programs, ProgramMemory memory)
     {
+        if (!files.ContainsKey(memory.UserFile))
+        {
+            throw new IOException(Strings.FileNotRead(PathFor(memory)));
+        }
         Directory.CreateDirectory(FolderFor(memory));
         var path = PathFor(memory);
         var temporary = path + ".tmp";

@@ -41,6 +41,8 @@ public sealed class UserPrograms
         }
         catch (IOException)
         {
+            files.Remove(memory.UserFile); // not cached: read again next time, and not written over
+            return programs;
         }
         files[memory.UserFile] = programs;
         return programs;
@@ -54,7 +56,7 @@ public sealed class UserPrograms
         if (index >= 0)
             programs[index] = new CalculatorProgram(programs[index].Number, name, content, null);
         else
-            programs.Add(new CalculatorProgram(programs.Count + 1, name, content, null));
+            programs.Add(new CalculatorProgram(programs.Select(p => p.Number).DefaultIfEmpty().Max() + 1, name, content, null));
         Write(programs, memory);
     }
 
@@ -70,6 +72,7 @@ public sealed class UserPrograms
 
     private void Write(List<CalculatorProgram> programs, ProgramMemory memory)
     {
+        if (!files.ContainsKey(memory.UserFile)) throw new IOException(Strings.FileNotRead(PathFor(memory)));
         Directory.CreateDirectory(Folder);
         string path = PathFor(memory);
         string temporary = path + ".tmp";

@@ -95,7 +95,7 @@ public sealed class UserData
             {
                 if (File.Exists(FilePath)) sets = DataFile.Parse(File.ReadAllText(FilePath, ProgramLibrary.FileEncoding));
             }
-            catch (IOException) { }
+            catch (IOException) { cache = null; return sets; } // not cached: read again next time, and not written over
             cache = sets;
             return sets;
         }
@@ -104,6 +104,7 @@ public sealed class UserData
     /// <summary>Writes all sets and rewrites the whole file through a temporary file.</summary>
     private void Write(List<DataSet> sets)
     {
+        if (cache == null) throw new IOException(Strings.FileNotRead(FilePath));
         Directory.CreateDirectory(UserPrograms.FolderFor(HP67Calculator.ProgramMemory));
         string tmp = FilePath + ".tmp";
         File.WriteAllText(tmp, DataFile.Format(sets), ProgramLibrary.FileEncoding);
@@ -118,7 +119,7 @@ public sealed class UserData
         var sets = DataSets.ToList();
         int i = number is int n ? sets.FindIndex(s => s.Number == n) : -1;
         if (i >= 0) sets[i] = sets[i] with { Name = name, Registers = registers, Error = null };
-        else sets.Add(new DataSet(sets.Count + 1, name, registers, null));
+        else sets.Add(new DataSet(sets.Select(s => s.Number).DefaultIfEmpty().Max() + 1, name, registers, null));
         Write(sets);
     }
 

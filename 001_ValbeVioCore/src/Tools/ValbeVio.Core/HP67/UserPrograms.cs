@@ -60,7 +60,11 @@ public sealed class UserPrograms
             if (File.Exists(PathFor(memory)))
                 programs = ProgramLibrary.Parse(File.ReadAllText(PathFor(memory), ProgramLibrary.FileEncoding), memory);
         }
-        catch (IOException) { }
+        catch (IOException)
+        {
+            files.Remove(memory.UserFile); // not cached: read again next time, and not written over
+            return programs;
+        }
         files[memory.UserFile] = programs;
         return programs;
     }
@@ -74,7 +78,7 @@ public sealed class UserPrograms
         if (index >= 0)
             programs[index] = new CalculatorProgram(programs[index].Number, name, steps, null, state);
         else
-            programs.Add(new CalculatorProgram(programs.Count + 1, name, steps, null, state));
+            programs.Add(new CalculatorProgram(programs.Select(p => p.Number).DefaultIfEmpty().Max() + 1, name, steps, null, state));
         Write(programs, memory);
     }
 
@@ -90,6 +94,7 @@ public sealed class UserPrograms
 
     private void Write(List<CalculatorProgram> programs, ProgramMemory memory)
     {
+        if (!files.ContainsKey(memory.UserFile)) throw new IOException(Strings.FileNotRead(PathFor(memory)));
         Directory.CreateDirectory(FolderFor(memory));
         string path = PathFor(memory);
         string temporary = path + ".tmp";

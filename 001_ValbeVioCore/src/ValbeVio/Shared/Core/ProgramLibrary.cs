@@ -210,7 +210,11 @@ public sealed class UserPrograms
             if (File.Exists(PathFor(memory)))
                 parsed = ProgramLibrary.Parse(File.ReadAllText(PathFor(memory), ProgramLibrary.FileEncoding), memory);
         }
-        catch (IOException) { }
+        catch (IOException)
+        {
+            files.Remove(memory.UserFile); // not cached: read again next time, and not written over
+            return parsed;
+        }
         files[memory.UserFile] = parsed;
         return parsed;
     }
@@ -222,7 +226,7 @@ public sealed class UserPrograms
         if (index >= 0)
             existing[index] = new CalculatorProgram(existing[index].Number, name, steps, null);
         else
-            existing.Add(new CalculatorProgram(existing.Count + 1, name, steps, null));
+            existing.Add(new CalculatorProgram(existing.Select(p => p.Number).DefaultIfEmpty().Max() + 1, name, steps, null));
         Write(existing, memory);
     }
 
@@ -235,6 +239,7 @@ public sealed class UserPrograms
 
     private void Write(List<CalculatorProgram> programs, ProgramMemory memory)
     {
+        if (!files.ContainsKey(memory.UserFile)) throw new IOException(Strings.FileNotRead(PathFor(memory)));
         Directory.CreateDirectory(FolderFor(memory));
         string text = ProgramLibrary.Format(programs, memory);
         string path = PathFor(memory);
