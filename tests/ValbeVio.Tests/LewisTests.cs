@@ -88,6 +88,17 @@ public class LewisTests
     }
 
     [Fact]
+    public void ASavedStateBringsBackTheRegistersOfItsTime()
+    {
+        // setdec, then c=99: the state saved between them has C = 0
+        var lewis = Chip("05 3199");
+        var state = Steps(lewis, 1).GetState();
+        Steps(lewis, 1);
+        Assert.True(lewis.Restore(state));
+        Assert.Equal(0, lewis.Npack(Lewis.C, 5));
+    }
+
+    [Fact]
     public void Timer1WakesTheChipFromShutdown_AKeyOnItsLineToo()
     {
         var lewis = Chip("807 6FFF");

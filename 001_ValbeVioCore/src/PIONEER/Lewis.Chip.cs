@@ -546,8 +546,9 @@ public sealed partial class Lewis
         bool Inte, bool Intk, bool Shutdn, int[] Rstk, int Rstkp, byte[] Io, byte[] Ram, int[] Bases, int[] Masks,
         bool[] Sized, bool[] Configured, int Rate, int T1, uint T2, bool Timers);
 
-    public State GetState() => new(r, P, pc, d0, d1, HST, outReg, carry, decMode, inte, intk, Shutdn, rstk, rstkp, IORam,
-        mem.AsSpan(ramOffset).ToArray(), chainBase, chainMask, sized, configured, dwCyclesRate, t1, t2, timersRunning);
+    public State GetState() => new(r.ToArray(), P, pc, d0, d1, HST, outReg, carry, decMode, inte, intk, Shutdn, rstk.ToArray(),
+        rstkp, IORam.ToArray(), mem.AsSpan(ramOffset).ToArray(), chainBase.ToArray(), chainMask.ToArray(), sized.ToArray(),
+        configured.ToArray(), dwCyclesRate, t1, t2, timersRunning);
 
     /// <summary>Takes the saved state back; false when it does not fit this chip.</summary>
     public bool Restore(State s)
