@@ -1568,7 +1568,7 @@ namespace ValbeVio.Pioneer
 
                 if (bUpdate)
                 {
-                    if ((d < CRC) || (d > 774))
+                    if ((d < CRC) || (d > CRC + 3))
                         crc = UpCRC(crc, r[a]);
                 }
                 

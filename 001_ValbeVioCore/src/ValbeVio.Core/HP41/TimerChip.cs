@@ -165,7 +165,7 @@ public sealed class TimerChip : NutPeripheral
                 && t.Clock[c].AsSpan().SequenceEqual(t.Alarm[c]))
             {
                 t.Status |= (ushort)(c == 1 ? Almb : Alma);
-                wake = true;
+                wake |= t.Wakeup[c];
             }
         }
         if ((t.Status & Iten) != 0)
