@@ -4,7 +4,7 @@ namespace ValbeVio.Apps;
 
 /// <summary>
 /// Shows the calculator families named on the command line, e.g. <c>Calculators.exe Woodstock Spice</c>;
-/// the Woodstock family when none is named.
+/// the Woodstock family when none is named. Names that are no family are skipped.
 /// </summary>
 internal static class Program
 {
@@ -12,8 +12,10 @@ internal static class Program
     private static void Main(string[] args) => CalculatorApp.Run(new AppDefinition
     {
         Title = "HP Calculators",
-        Families = args.Length == 0
+        Families = !args.Any(IsFamily)
             ? [FamilyKind.Woodstock]
-            : args.Select(name => (FamilyKind)Enum.Parse(typeof(FamilyKind), name, ignoreCase: true)).ToList(),
+            : args.Where(IsFamily).Select(name => (FamilyKind)Enum.Parse(typeof(FamilyKind), name, ignoreCase: true)).ToList(),
     });
+
+    private static bool IsFamily(string name) => Enum.GetNames(typeof(FamilyKind)).Contains(name, StringComparer.OrdinalIgnoreCase);
 }

@@ -84,7 +84,8 @@ internal sealed class CalculatorForm : Form
     {
         base.OnHandleCreated(e);
 
-        var frameSize = new CalculatorRenderer(shown.Geometry, settings.SizePercent, Dpi).FrameSize;
+        using var sizing = new CalculatorRenderer(shown.Geometry, settings.SizePercent, Dpi);
+        var frameSize = sizing.FrameSize;
         Point origin;
         if (settings.WindowX is { } x && settings.WindowY is { } y &&
             IsOnScreen(new Rectangle(x, y, frameSize.Width, frameSize.Height)))
@@ -310,6 +311,7 @@ internal sealed class CalculatorForm : Form
         {
             keyboardKeys.Clear();
             mouseKey = null;
+            Capture = false;
             UpdateActiveCalculator();
             if (target.Geometry == shown.Geometry && familyFade != FamilyFade.Out)
             {

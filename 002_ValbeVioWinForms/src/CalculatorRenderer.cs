@@ -120,7 +120,7 @@ internal sealed class CalculatorRenderer : IDisposable
             using var outline = new GraphicsPath();
             if (device.RoundKeys) outline.AddEllipse(ToPixels(rect));
             else outline.AddRectangle(ToPixels(rect));
-            var clip = g.Clip;
+            using var clip = g.Clip;
             g.SetClip(outline);
             g.DrawImage(photo, origin.X, origin.Y + geometry.KeyTravel * Scale, photo.Width, photo.Height);
             g.Clip = clip;
