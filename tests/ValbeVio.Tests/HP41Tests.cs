@@ -129,8 +129,8 @@ public class HP41Tests
     {
         var hp41cx = Device("hp41cx");
         Drive.RunFor(hp41cx, 0.05);
-        var before = Hundredths(ClockA(Calculator(hp41cx)));
         var clock = System.Diagnostics.Stopwatch.StartNew();
+        var before = Hundredths(ClockA(Calculator(hp41cx)));
         Drive.RunFor(hp41cx, 0.5);
         var after = Hundredths(ClockA(Calculator(hp41cx)));
         Assert.InRange(after - before, clock.Elapsed.TotalSeconds * 100 - 15, clock.Elapsed.TotalSeconds * 100 + 5);
