@@ -356,7 +356,7 @@ public sealed class ACT65 : IProcessor
         switch (opcode >> 2 & 0xF)
         {
             case 0:
-                switch ((int) (opcode >> 6))
+                switch (opcode >> 6)
                 {
                     case 1: over = buffer; break; // Offset for the next GOTO
                     case 2: OpMemoryInsert(); break;
@@ -370,7 +370,7 @@ public sealed class ACT65 : IProcessor
             case 1: OpSetS(); break;
             case 3: p = opcode >> 6; break; // Set pointer
             case 4:
-                switch ((int) (opcode >> 6))
+                switch (opcode >> 6)
                 {
                     case 3: OpGokeys(); break; // GOKEYS
                     default: if ((opcode >> 6 & 1) == 0) OpSelRom(); break;
@@ -383,7 +383,7 @@ public sealed class ACT65 : IProcessor
             case 8: OpSetF(); break;
             case 9: S = (ushort) (S & ~StatusMask); break; // clear status bit
             case 10:
-                switch ((int) (opcode >> 6))
+                switch (opcode >> 6)
                 {
                     case 0: DisplayOn = !DisplayOn; break;
                     case 2: OpCExchM(); break; // CXM
@@ -398,7 +398,7 @@ public sealed class ACT65 : IProcessor
                 break;
             case 11: carry = p == opcode >> 6; break; // position=constant
             case 12:
-                switch ((int) (opcode >> 6))
+                switch (opcode >> 6)
                 {
                     case 0: OpReturn(); break;
                     case 9: ramAddr = c[12]; break;
@@ -407,7 +407,7 @@ public sealed class ACT65 : IProcessor
 
                 break;
             case 13:
-                switch ((int) (opcode >> 6))
+                switch (opcode >> 6)
                 {
                     case 0: S = 0; break;
                     case 8: case 10: delGrp = (byte) (opcode >> 7 & 1); break;
@@ -416,7 +416,7 @@ public sealed class ACT65 : IProcessor
 
                 break;
             case 14:
-                switch ((int) (opcode >> 6))
+                switch (opcode >> 6)
                 {
                     case 1: OpMemoryFull(); break;
                     case 11: RegisterToC(ramAddr); break;
@@ -431,7 +431,7 @@ public sealed class ACT65 : IProcessor
 
     // Internal instructions
 
-    ushort StatusMask => (ushort) (1 << (int) op6);
+    ushort StatusMask => (ushort) (1 << op6);
 
     void OpSetS()
     {
@@ -465,7 +465,7 @@ public sealed class ACT65 : IProcessor
 
     void OpSetF()
     {
-        int t = (int) (opcode >> 7);
+        int t = opcode >> 7;
 
         if ((opcode & RamRegisters) == 0)
         {
@@ -752,7 +752,7 @@ public sealed class ACT65 : IProcessor
     /// <summary>
     /// Returns true if code is a program marker (57, 61, or 63).
     /// </summary>
-    static bool IsMarker(byte code) => code is (byte) 57 or (byte) 61 or (byte) 63;
+    static bool IsMarker(byte code) => code is 57 or 61 or 63;
 
     /// <summary>
     /// Load a program of 100 steps (bytes) into program memory, behind the markers 63 and 61.
@@ -762,7 +762,7 @@ public sealed class ACT65 : IProcessor
     {
         memlen = 102; // replacement of OpMemoryInit
         SetProg(0, 63);
-        SetProg(1, (byte) 61);
+        SetProg(1, 61);
         for (int i = 0; i < ProgramSteps; i++)
         {
             byte step = i < steps.Length ? steps[i] : (byte) 0;
@@ -796,7 +796,7 @@ public sealed class ACT65 : IProcessor
     {
         memlen = 102;
         SetProg(0, 63);
-        SetProg(1, (byte) 61);
+        SetProg(1, 61);
         for (int i = 2; i < 102; i++) SetProg(i, 0);
         pos61 = 1;
         Cleanup();

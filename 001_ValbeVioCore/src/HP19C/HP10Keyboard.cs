@@ -55,7 +55,7 @@ public static class HP10Keyboard
             "−" => HP10.KeyKind.Minus, 
             "+=" => HP10.KeyKind.Plus, 
             "." => HP10.KeyKind.Point, 
-            _ => (HP10.KeyKind?)null,
+            _ => null,
         };
         if (kind is not HP10.KeyKind effective) 
         { 

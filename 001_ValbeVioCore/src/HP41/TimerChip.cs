@@ -56,7 +56,7 @@ public sealed class TimerChip : NutPeripheral
                 t.Alarm[c] = (byte[])reg.Clone();
                 break;
             case 3:
-                t.Status &= (ushort)((reg[1] << 4) | reg[0] | ~(ushort)0x3F);
+                t.Status &= (ushort)((reg[1] << 4) | reg[0] | ~0x3F);
                 break;
             case 4:
                 t.Scratch[c] = (byte[])reg.Clone();
@@ -79,13 +79,13 @@ public sealed class TimerChip : NutPeripheral
                 t.Status &= (ushort)~(c == 1 ? AlbEn : AlaEn);
                 break;
             case 11:
-                t.Status |= (ushort)(c == 1 ? AlbEn : AlaEn);
+                t.Status |= c == 1 ? AlbEn : AlaEn;
                 break;
             case 12:
                 t.Status &= (ushort)~(c == 1 ? CkbEn : CkaEn);
                 break;
             case 13:
-                t.Status |= (ushort)(c == 1 ? CkbEn : CkaEn);
+                t.Status |= c == 1 ? CkbEn : CkaEn;
                 break;
             case 14:
                 t.Sel = 1;
@@ -160,11 +160,11 @@ public sealed class TimerChip : NutPeripheral
             if ((t.Status & (c == 1 ? CkbEn : CkaEn)) == 0)
                 continue;
             if (BcdStep(t.Clock[c], 14, 1))
-                t.Status |= (ushort)(c == 1 ? Dtzb : Dtza);
+                t.Status |= c == 1 ? Dtzb : Dtza;
             if ((t.Status & (c == 1 ? AlbEn : AlaEn)) != 0
                 && t.Clock[c].AsSpan().SequenceEqual(t.Alarm[c]))
             {
-                t.Status |= (ushort)(c == 1 ? Almb : Alma);
+                t.Status |= c == 1 ? Almb : Alma;
                 wake |= t.Wakeup[c];
             }
         }

@@ -77,9 +77,9 @@ public static class Keyboard
     public static int DeleteKey(CalculatorModel model) => IsBusiness(model) ? Exit : Back;
     public static int? UpKey(CalculatorModel model) =>
         model == CalculatorModel.Hp32s || model == CalculatorModel.Hp32sii || model == CalculatorModel.Hp10b
-            ? null : (int?)Up;
+            ? null : Up;
     public static int? DownKey(CalculatorModel model) =>
-        model == CalculatorModel.Hp32sii || model == CalculatorModel.Hp10b ? null : (int?)Down;
+        model == CalculatorModel.Hp32sii || model == CalculatorModel.Hp10b ? null : Down;
 
     /// <summary>The key for a typed character on the given model, or
     /// null when the model has none.</summary>

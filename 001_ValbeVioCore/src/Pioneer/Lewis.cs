@@ -1372,17 +1372,17 @@ namespace ValbeVio.Pioneer
                 }
                 else
                 {
-                    int offs = d >> (int) dwAddrBits;
-                    int mask = d & ((int) dwAddrSize - 1);
+                    int offs = d >> dwAddrBits;
+                    int mask = d & (dwAddrSize - 1);
 
-                    j = Math.Min(s, (int) dwAddrSize - mask);
+                    j = Math.Min(s, dwAddrSize - mask);
 
                     int rmap = RMap[offs];
                     
                     if (rmap >= 0)
                     {
                         for (int i = 0; i < j; i++)
-                            r[a + i] = (byte) mem[rmap + mask + i];
+                            r[a + i] = mem[rmap + mask + i];
                     }
                     else if (m != MMUMap.none)
                     {
@@ -1392,7 +1392,7 @@ namespace ValbeVio.Pioneer
                     else
                     {
                         for (int i = 0; i < j; i++)
-                            r[a + i] = (byte) 0;
+                            r[a + i] = 0;
                     }
                     
                     if (bUpdate)
@@ -1465,10 +1465,10 @@ namespace ValbeVio.Pioneer
                 }
                 else
                 {
-                    int offs = d >> (int) dwAddrBits;
-                    int mask = d & ((int) dwAddrSize - 1);
+                    int offs = d >> dwAddrBits;
+                    int mask = d & (dwAddrSize - 1);
 
-                    j = Math.Min(s, (int) dwAddrSize - mask);
+                    j = Math.Min(s, dwAddrSize - mask);
 
                     int wmap = WMap[offs];
                     
@@ -1588,7 +1588,7 @@ namespace ValbeVio.Pioneer
 
             do
             {                
-                byte v = (byte) r[a];
+                byte v = r[a];
 
                 switch (d)
                 {

@@ -206,7 +206,7 @@ public sealed class KeyNames
             ["36"] = "ENTER", ["30"] = "−", ["44"] = "STO", ["45"] = "RCL", ["48"] = ".", ["49"] = "Σ+",
             ["40"] = "+",
         }),
-        F = new Dictionary<string, string>((IDictionary<string, string>)Enumerable.Range(0, 10).ToDictionary(d => $"{d}", d => $"FIX {d}"))
+        F = new Dictionary<string, string>(Enumerable.Range(0, 10).ToDictionary(d => $"{d}", d => $"FIX {d}"))
         {
             ["11"] = "AMORT", ["12"] = "INT", ["13"] = "NPV", ["14"] = "RND", ["15"] = "IRR",
             ["21"] = "PRICE", ["22"] = "YTM", ["23"] = "SL", ["24"] = "SOYD", ["25"] = "DB",

@@ -89,7 +89,7 @@ public static class ProgramLibrary
             switch (words[0].ToUpperInvariant())
             {
                 case "PROGRAM":
-                    number = words.Length > 1 && int.TryParse(words[1], out int n) ? n : (int?)null;
+                    number = words.Length > 1 && int.TryParse(words[1], out int n) ? n : null;
                     name = "";
                     steps = new List<byte>();
                     error = null;
@@ -194,7 +194,7 @@ public sealed class UserPrograms
     private static DateTime? ModificationDate(ProgramMemory memory)
     {
         string path = PathFor(memory);
-        return File.Exists(path) ? File.GetLastWriteTimeUtc(path) : (DateTime?)null;
+        return File.Exists(path) ? File.GetLastWriteTimeUtc(path) : null;
     }
 
     public IReadOnlyList<CalculatorProgram> Programs(ProgramMemory memory)
