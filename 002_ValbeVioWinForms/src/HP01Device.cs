@@ -67,12 +67,12 @@ internal sealed class HP01Device : Device {
 	public override int? KeyForChar(char c) {
 		if (!Keyboard.Characters.TryGetValue(c, out string? label)) return null;
 		Key? key = Keyboard.Find(label);
-		return key is null ? null : (int)key.Code;
+		return key is null ? null : key.Code;
 	}
 
 	public override int? KeyForKey(Keys key) => key switch {
-		System.Windows.Forms.Keys.Enter => (int)Keyboard.Find("=")!.Code,
-		System.Windows.Forms.Keys.Back or System.Windows.Forms.Keys.Delete => (int)Keyboard.Find("C")!.Code,
+		System.Windows.Forms.Keys.Enter => Keyboard.Find("=")!.Code,
+		System.Windows.Forms.Keys.Back or System.Windows.Forms.Keys.Delete => Keyboard.Find("C")!.Code,
 		_ => null
 	};
 

@@ -107,7 +107,7 @@ internal sealed class HP67Device : Device
     {
         if (!Photo.CardSlotArea.Contains(point)) return null;
         return calc.RunMode
-            ? (IReadOnlyList<ToolStripItem>)new ToolStripItem[] { ApplicationMenu(), LoadProgramMenu(), LoadDataMenu() }
+            ? new ToolStripItem[] { ApplicationMenu(), LoadProgramMenu(), LoadDataMenu() }
             : new ToolStripItem[] { SaveProgramMenu(owner), SaveDataMenu(owner) };
     }
 

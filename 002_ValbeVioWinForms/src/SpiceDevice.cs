@@ -72,13 +72,13 @@ internal sealed class SpiceDevice : Device
         '*' => 50,
         '/' => 60,
         _ when model.LetterKeys.TryGetValue(c, out var a) => a,
-        _ => (int?)null
+        _ => null
     };
     public override int? KeyForKey(Keys key) => key switch
     {
         System.Windows.Forms.Keys.Enter => 20,
         System.Windows.Forms.Keys.Back or System.Windows.Forms.Keys.Delete => 23,
-        _ => (int?)null
+        _ => null
     };
 
     public override IReadOnlyCollection<int> LabelKeys => model.FrontLabels.Keys.ToList();
