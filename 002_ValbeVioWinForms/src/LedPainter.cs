@@ -18,7 +18,7 @@ internal static class LedPainter
 	/// </summary>
 	private static readonly Lazy<Bitmap?> Logo = new(() =>
 	{
-		string? path = HP19C.ResourceFile.PathOf(name: "hplogo", extension: "png");
+		string? path = HP19C.ResourceFile.PathOf("hplogo", "png");
 		if (path is null)
 			return null;
 		using FileStream stream = File.OpenRead(path);
@@ -31,25 +31,25 @@ internal static class LedPainter
 	{
 		Color on = onColor ?? Palette.LedOn;
 		// Digit size.
-		SizeF size = new(width: cell.Width, height: cell.Height + (layout.TriangularPoint ? cell.Width * layout.Thickness : 0));
+		SizeF size = new(cell.Width, cell.Height + (layout.TriangularPoint ? cell.Width * layout.Thickness : 0));
 		// The glow spreads around the digits, so the glow layer gets a margin on every side.
 		float degree = cell.Height * 0.09f;
 		int halo = (int)Math.Ceiling(degree * 3) + 2;
 		int width = (int)Math.Ceiling(cells.Length * (size.Width + spacing)) + 2 * halo;
 		int height = (int)Math.Ceiling(size.Height) + 2 * halo;
-		using Bitmap glow = new(width: width, height: height, format: PixelFormat.Format32bppArgb);
-		using (Graphics i = Graphics.FromImage(glow))
+		using Bitmap glow = new(width, height, PixelFormat.Format32bppArgb);
+		using (Graphics glowGraphics = Graphics.FromImage(glow))
 		{
-			i.SmoothingMode = SmoothingMode.AntiAlias;
+			glowGraphics.SmoothingMode = SmoothingMode.AntiAlias;
 			for (int d = 0; d < cells.Length; d++)
 			{
 				PointF digitPoint = new(halo + d * (size.Width + spacing), halo);
-				DrawDigit(i, cells[d], layout, digitPoint, size, unit, on, litOnly: true);
+				DrawDigit(glowGraphics, cells[d], layout, digitPoint, size, unit, on, litOnly: true);
 			}
 		}
 		byte[] alpha = NativeMethods.AlphaChannel(glow);
 		// Three box blur passes of the lit segments make the glow.
-		Blur.BlurAlpha(alpha, width, height, Math.Max(val1: 1, (int)Math.Round(degree / 1.5f)), passes: 3);
+		Blur.BlurAlpha(alpha, width, height, Math.Max(1, (int)Math.Round(degree / 1.5f)), passes: 3);
 		using Bitmap image = Blur.ColoredFromAlpha(alpha, width, height, on, 0.75f);
 		g.DrawImageUnscaled(image, (int)Math.Round(origin.X) - halo, (int)Math.Round(origin.Y) - halo);
 		SmoothingMode smoothing = g.SmoothingMode;
@@ -134,13 +134,13 @@ internal static class LedPainter
 			(Segment.B, Vertical(right, top, middle, flatTop: square)),
 			(Segment.C, Vertical(right, middle, bottom, flatBottom: square)),
 		];
-		using SolidBrush lb = new(on), off = new(Palette.LedOff);
+		using SolidBrush litBrush = new(on), off = new(Palette.LedOff);
 		foreach ((Segment segment, PointF[] polygon) in polygons)
 		{
-			bool lit2 = lit.HasFlag(segment);
-			if (litOnly && !lit2)
+			bool isLit = lit.HasFlag(segment);
+			if (litOnly && !isLit)
 				continue;
-			g.FillPolygon(lit2 ? lb : off, polygon);
+			g.FillPolygon(isLit ? litBrush : off, polygon);
 		}
 		if (layout.LogoPoint)
 		{
@@ -149,7 +149,7 @@ internal static class LedPainter
 			float diameter = digitHeight * 0.28f;
 			PointF center = P((left + right) / 2, digitHeight * 0.72f);
 			RectangleF area = new(center.X - diameter / 2, center.Y - diameter / 2, diameter, diameter);
-			g.FillEllipse(lb, area);
+			g.FillEllipse(litBrush, area);
 			// Draw the logo's "window" without glow. Do this only in the second pass.
 			if (!litOnly && Logo.Value is { } logo)
 			{
@@ -162,7 +162,7 @@ internal static class LedPainter
 		}
 		if (litOnly && !cell.Point)
 			return;
-		Brush point = cell.Point ? lb : off;
+		Brush point = cell.Point ? litBrush : off;
 		if (layout.TriangularPoint)
 		{
 			float side = thickness * 1.7f;

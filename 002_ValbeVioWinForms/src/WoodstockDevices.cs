@@ -22,9 +22,9 @@ internal static class WoodstockDevices
 		List<Device> devices = [.. CalculatorModel.All.Select(m => new WoodstockDevice(family, m))];
 		if (all)
 		{
-			devices.Add(item: new HP19Device(family));
-			devices.Add(item: new HP67Device(family));
-			devices.Add(item: new HP10Device(family));
+			devices.Add(new HP19Device(family));
+			devices.Add(new HP67Device(family));
+			devices.Add(new HP10Device(family));
 		}
 		return devices;
 	}
@@ -54,7 +54,7 @@ internal sealed class WoodstockDevice : Device
 
 	public override string Id => model.Id;
 	public override string Name => model.Name;
-	public override string? ImagePath => ResourceFile.PathOf(name: model.Image, extension: "png");
+	public override string? ImagePath => ResourceFile.PathOf(model.Image, "png");
 	public override bool IsAvailable => calc.IsAvailable;
 	public override string? MissingFile => model.RomFile + ".obj";
 	public override event Action? Changed
@@ -138,7 +138,7 @@ internal sealed class WoodstockDevice : Device
 
 	public override void DrawPhotoParts(Graphics g, CalculatorRenderer r, float opacity)
 	{
-		Bitmap knob = r.ImageOf(ResourceFile.PathOf(name: model.Knob, extension: "png")!, Photo.KnobSize);
+		Bitmap knob = r.ImageOf(ResourceFile.PathOf(model.Knob, "png")!, Photo.KnobSize);
 		PointF power = r.ToPixels(new PointF(knobs.Power, 90));
 		CalculatorRenderer.DrawImage(g, knob, power.X, power.Y, opacity);
 		if (model.HasModeSwitch)
@@ -217,12 +217,12 @@ internal sealed class WoodstockDevice : Device
 			return name.ShowDialog(owner) == DialogResult.OK ? name.ProgramName : null;
 		}
 		// Straight from the calculator. Null indicates no program, and an empty array indicates an empty memory.
-		byte[]? program2 = calc.ReadProgram();
-		if (program2 is null)
+		byte[]? steps = calc.ReadProgram();
+		if (steps is null)
 			return;
 		try
 		{
-			if (program2.Length == 0)
+			if (steps.Length == 0)
 			{
 				if (program is null)
 				{
@@ -241,7 +241,7 @@ internal sealed class WoodstockDevice : Device
 				string? name = GetName(owner, program);
 				if (name is null)
 					return;
-				UserPrograms.Shared.Save(program2, name, program?.Number, memory);
+				UserPrograms.Shared.Save(steps, name, program?.Number, memory);
 			}
 		}
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -272,5 +272,5 @@ internal sealed class WoodstockDevice : Device
 	// Where each keyboard key is on the photo.
 	private static readonly IReadOnlyList<(int Key, RectangleF Rect)> KeyRects =
 		[.. Keyboard.Rows.SelectMany((row, r) =>
-			Enumerable.Select(row, (code, c) => (code, Photo.KeyRect(r, c))))];
+			row.Select((code, c) => (code, Photo.KeyRect(r, c))))];
 }
