@@ -285,8 +285,8 @@ public sealed class HP10
         int decimals = floating ? Math.Max(10 - integerDigits, 0) : Math.Min(Decimals, Math.Max(10 - integerDigits, 0));
         Num v = value.RoundedDecimals(decimals);
         // Rounding up may add an integer digit; drop a decimal to stay within ten digits.
-        int integerDigits2 = v.IsZero ? 1 : Math.Max(v.Exponent + 1, 1);
-        if (integerDigits2 > integerDigits && decimals > 0 && integerDigits2 + decimals > 10)
+        int roundedIntegerDigits = v.IsZero ? 1 : Math.Max(v.Exponent + 1, 1);
+        if (roundedIntegerDigits > integerDigits && decimals > 0 && roundedIntegerDigits + decimals > 10)
             v = value.RoundedDecimals(decimals -= 1);
         var integerPart = new StringBuilder(v.Negative ? "-" : "");
         for (int place = (v.IsZero ? 1 : Math.Max(v.Exponent + 1, 1)) - 1; place >= 0; place--)

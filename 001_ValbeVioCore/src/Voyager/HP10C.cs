@@ -352,14 +352,14 @@ public sealed partial class HP10C
                 break;
 
             case PrefixKind.Sto:
-                if (digit is { } sta) Dispatch(O(OpKind.Sto, sta));
+                if (digit is { } stoRegister) Dispatch(O(OpKind.Sto, stoRegister));
                 else if (key is Key.Divide or Key.Multiply or Key.Minus or Key.Plus)
                     prefix = new Prefix(PrefixKind.StoArith, key);                                 // STO arithmetic
                 else return false;
                 break;
 
             case PrefixKind.StoArith:
-                if (digit is not { } stO) return false;
+                if (digit is not { } arithRegister) return false;
                 var stoOp = p.Arg switch
                 {
                     Key.Minus => OpKind.StoSubtract,
@@ -367,23 +367,23 @@ public sealed partial class HP10C
                     Key.Plus => OpKind.StoAdd,
                     _ => OpKind.StoDivide,                                                         // Divide
                 };
-                Dispatch(O(stoOp, stO));
+                Dispatch(O(stoOp, arithRegister));
                 break;
 
             case PrefixKind.Rcl:
-                if (digit is not { } rc) return false;
-                Dispatch(O(OpKind.Rcl, rc));
+                if (digit is not { } rclRegister) return false;
+                Dispatch(O(OpKind.Rcl, rclRegister));
                 break;
 
             case PrefixKind.Gto:
                 if (key == Key.Point) prefix = new Prefix(PrefixKind.GtoDot);
-                else if (digit is { } gd) prefix = new Prefix(PrefixKind.GtoLine, gd);
+                else if (digit is { } tens) prefix = new Prefix(PrefixKind.GtoLine, tens);
                 else return false;
                 break;
 
             case PrefixKind.GtoLine:
-                if (digit is not { } ge) return false;
-                var line = p.Arg * 10 + ge;
+                if (digit is not { } ones) return false;
+                var line = p.Arg * 10 + ones;
                 if (programMode)
                 {
                     if (line > MaxLines) message = Message.Error(4);
