@@ -142,7 +142,7 @@ internal static class HP01LedPainter {
 			}
 			byte[] soft = NativeMethods.AlphaChannel(alpha);
 			Blur.BlurAlpha(soft, width, height, Math.Max(1, (int)Math.Round(thickness / 1.5f)), 3);
-			using Bitmap glow = Blur.ColoredFromAlpha(soft, width, height, Palette.LedOn, 0.75f)!;
+			using Bitmap glow = Blur.ColoredFromAlpha(soft, width, height, Palette.LedOn, 0.75f);
 			g.DrawImageUnscaled(glow, (int)Math.Round(o.X) - margin, (int)Math.Round(o.Y) - margin);
 		}
 
