@@ -191,16 +191,16 @@ internal sealed class ClassicDevice : Device
 
             var rect = m.KeyLayout.Rect(key);
             var height = rect.Height * 0.36f;
-            var sizeIsFort = rect.Width > 56;
-            var labelWidth = sizeIsFort ? 28f : (rect.Width - 2) * 0.9f;
-            var x = sizeIsFort ? rect.Right - 28 - 3 : rect.X + 1;
-            var topRight = key.Row >= 3;
+            var isWide = rect.Width > 56;
+            var labelWidth = isWide ? 28f : (rect.Width - 2) * 0.9f;
+            var x = isWide ? rect.Right - 28 - 3 : rect.X + 1;
+            var light = key.Row >= 3;
             var gray = m.GrayKeyRows.Contains(key.Row);
             var fg = overridden ? Color.White
-                : topRight ? Palette.BlueLabelOnLight : Palette.BlueLabel;
+                : light ? Palette.BlueLabelOnLight : Palette.BlueLabel;
             var background = overridden ? Palette.DarkLabelBackground
                 : gray ? GrayLabelBackground
-                : topRight ? Palette.LightLabelBackground : Palette.DarkLabelBackground;
+                : light ? Palette.LightLabelBackground : Palette.DarkLabelBackground;
             KeyLabelPainter.Draw(g, r, text!,
                                  new RectangleF(x, rect.Bottom - height - 0.5f, labelWidth, height),
                                  fg, background, 0.8f, 2f);
