@@ -74,7 +74,7 @@ internal sealed class ClassicDevice : Device
     // --- photo interaction ---
 
     public override IReadOnlyList<(int Code, RectangleF Rect)> Keys =>
-        Photo.AllKeys.Select(k => (k.Code, Model.KeyLayout.Rect(k))).ToList<(int, RectangleF)>();
+        Photo.AllKeys.Select(k => (k.Code, Model.KeyLayout.Rect(k))).ToList();
 
     public override void KeyDown(int code) => calc.KeyDown(KeyID.From(code));
     public override void KeyUp() => calc.KeyUp();
@@ -118,7 +118,7 @@ internal sealed class ClassicDevice : Device
     };
 
     public override IReadOnlyCollection<int> LabelKeys =>
-        Model.BlueLabels.Keys.Concat(calc.ActiveDefaultLabels().Keys).Select(k => k.Code).ToList<int>();
+        Model.BlueLabels.Keys.Concat(calc.ActiveDefaultLabels().Keys).Select(k => k.Code).ToList();
 
     /// <summary>The painted parts of the keyboard: turned knobs, red dot.</summary>
     public override void DrawPhotoParts(Graphics g, CalculatorRenderer r, float opacity)
