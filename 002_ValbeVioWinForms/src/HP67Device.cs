@@ -22,10 +22,10 @@ internal sealed class HP67Device : Device
 
     public override bool Animate(double seconds)
     {
-        var (pw, md) = KnobTargets;
-        if (knobs == (pw, md)) return false;
+        var (power, mode) = KnobTargets;
+        if (knobs == (power, mode)) return false;
         float Step(float from, float to) { float k = (float)(1 - Math.Exp(-seconds / KnobTime)); return Math.Abs(to - from) < 0.5f ? to : from + (to - from) * k; }
-        knobs = (Step(knobs.Power, pw), Step(knobs.Mode, md));
+        knobs = (Step(knobs.Power, power), Step(knobs.Mode, mode));
         return true;
     }
 
